@@ -227,7 +227,7 @@ namespace HyperV_Mon {
         // ========================================================
         // options for the individual graphs
         public void SetViewMode(HLVP_DisplayTypes mode) {
-            if (mode == HLVP_DisplayTypes.Pct_Display) {
+            if (mode == HLVP_DisplayTypes.CPU_Display) {
                 MyPolyPctGuest.Visibility = Visibility.Visible;
                 MyPolyPctHv.Visibility = Visibility.Visible;
                 MyPolyAvg.Visibility = Visibility.Visible;

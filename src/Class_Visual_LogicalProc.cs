@@ -220,16 +220,15 @@ namespace HyperV_Mon
 
             try
             {
-                int totalCpu = cpu.c_Guest + cpu.c_HV;
+                double totalCpu = cpu.c_Guest + cpu.c_HV;
 
                 foreach (Class_Remember_CPU cprcpu in List_Remember_CPU)
                 {
                     totalCpu += cprcpu.c_Guest + cprcpu.c_HV;
                 }
 
-                // Average of guest+HV totals over the stored samples plus this one, truncated by
-                // integer division. For example, stored totals 30 and 50 with a new 40 give 120 /
-                // 3 = 40.
+                // Average of guest+HV totals over the stored samples plus this one. For example,
+                // stored totals 30 and 50 with a new 40 give 120 / 3 = 40.
                 cpu.c_CurAvg = totalCpu / (List_Remember_CPU.Count + 1);
 
                 List_Remember_CPU.Add(cpu);
@@ -245,7 +244,7 @@ namespace HyperV_Mon
 
             try
             {
-                int used = cpu.c_Guest + cpu.c_HV;
+                double used = cpu.c_Guest + cpu.c_HV;
                 // Y values are negative because the shapes are anchored by Canvas.SetBottom, so
                 // upward is negative Y. With Height 100, Inset 1 and EdgeWidth 1, an HV value of
                 // 30 gives 98 * 30 / 100 = 29.4.

@@ -36,8 +36,10 @@ namespace HyperV_Mon
         Suspended = (unchecked ((System.Int32)0x8001)),
         Starting2 = (unchecked ((System.Int32)0x8002)),
         Snapshotting = (unchecked ((System.Int32)0x8003)),
+        UnknownEnabledState = (unchecked ((System.Int32)0x8004)),
         Saving = (unchecked ((System.Int32)0x8005)),
         Stopping = (unchecked ((System.Int32)0x8006)),
+        UnknownEnabledState2 = (unchecked ((System.Int32)0x8007)),
         Pausing = (unchecked ((System.Int32)0x8008)),
         Resuming = (unchecked ((System.Int32)0x8009))
     }
@@ -50,6 +52,20 @@ namespace HyperV_Mon
         /// <summary>
         /// 9999 is an in-program value that no host reports, used where no state applies.
         /// </summary>
+        TMurgentDefault = 9999
+    }
+
+    /// <summary>
+    /// Values as Msvm_ComputerSystem.RequestStateChange in root\virtualization\v2 takes them;
+    /// Suspended (6) is the saved state. TMurgentDefault (9999) is the in-program "no value".
+    /// </summary>
+    public enum HV_RequestedStates
+    {
+        Enabled = 2,
+        Disabled = 3,
+        Suspended = 6,
+        Quiesce = 9,
+        Reset = 11,
         TMurgentDefault = 9999
     }
 
