@@ -442,8 +442,28 @@ namespace HyperV_Mon
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetLP_Cpu_UsageData1: " + exc.Message); }
             return Cont_OK;
         }
+        /// <summary>
+        /// Current and maximum clock speed (MHz) of the host's first processor.
+        /// </summary>
         public void Get_CpuFrequencyFromRoot()
         {
+            try
+            {
+                string QueryString = "SELECT CurrentClockSpeed, MaxClockSpeed FROM Win32_Processor";
+                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
+                foreach (ManagementObject MgtObj in Searcher.Get())
+                {
+                    try
+                    {
+                        C_CpuInfo_TotalLP.Proc_Curr_Frequency = Convert.ToInt32(MgtObj.GetPropertyValue("CurrentClockSpeed"));
+                        C_CpuInfo_TotalLP.Proc_Max_Frequency = Convert.ToInt32(MgtObj.GetPropertyValue("MaxClockSpeed"));
+                        break;
+                    }
+                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: Get_CpuFrequencyFromRoot2: " + exc.Message); }
+                }
+                Searcher.Dispose();
+            }
+            catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: Get_CpuFrequencyFromRoot1: " + exc.Message); }
         }
     }
 }

@@ -1080,7 +1080,16 @@ namespace HyperV_Mon {
 			}
 		}
 		
+		// The current frequency as per-mille of the maximum; both bars stay empty while the maximum is unknown.
 		public void ShowHv_Frequencies() {
+			Int32 MaxFreq=CD_Hv.C_CpuInfo_TotalLP.Proc_Max_Frequency;
+			if (MaxFreq>0) {
+				PB_HV_MaxFreq.Value=1000;
+				PB_HV_CurFreq.Value=CD_Hv.C_CpuInfo_TotalLP.Proc_Curr_Frequency*1000.0/MaxFreq;
+			} else {
+				PB_HV_MaxFreq.Value=0;
+				PB_HV_CurFreq.Value=0;
+			}
 		}
 		
 		public void RemoveHv_Volitile_LPs() {
