@@ -200,6 +200,7 @@ namespace HyperV_Mon
                     // Fetch KVP data if processor architecture is not filled in, otherwise every 10th poll
                     if ((C_Class_KvpGuestIntrinsicExchangeItems.ProcessorArchitecture == "") || ((PollCounter % 10) == 1))
                         Get_KVM_Data_When_Running(ConnectStringVirtV2, C_ComputerSystem.NameAsGuid);
+                    CountOfBadVMPolls = Get_VM_OSMemory(@"\\" + c_Dns_Name + @"\root\CIMV2", CountOfBadVMPolls);
                 }
 
                 // This asks the host to turn on metric collection on every poll before reading the
@@ -1120,6 +1121,7 @@ namespace HyperV_Mon
                                 // One good read resets the bad count, so the next failure is
                                 // logged again in full.
                                 bc = 0;
+                                c_Memory.datavalid = true;
                             }
                             catch (Exception caughtexcept)
                             {
