@@ -21,12 +21,16 @@ public class HV_DebugTests : IDisposable
     [Fact]
     public void WritesTimeStampedMessagesAtOrBelowTheLevel()
     {
+        File.WriteAllText(file, "earlier" + Environment.NewLine);
         HV_Debug log = new HV_Debug(file, 0);
         log.WrtMsg(0, "shown");
         log.WrtMsg(1, "hidden");
         log.Close();
 
-        string line = Assert.Single(File.ReadAllLines(file));
+        string[] lines = File.ReadAllLines(file);
+        Assert.Equal(2, lines.Length);
+        Assert.Equal("earlier", lines[0]);
+        string line = lines[1];
         Assert.EndsWith(" ; shown", line);
         string stamp = line.Substring(0, line.IndexOf(" ; "));
         Assert.Matches(@"\.\d{3}$", stamp);
