@@ -42,12 +42,16 @@ namespace HyperV_Mon
 
       public void ChangeDebugLevel(int newlevel)
       {
-         if (newlevel != c_DebugLevel)
+         // Taken under the same lock as WrtMsg, so a write on another thread sees both changes.
+         lock (WrtMsgLock)
          {
-            c_DebugLevel = newlevel;
-            // Clears any indentation left open by unmatched START messages.
-            indent = 0;
-            WrtMsg(1, "---- NEW DEBUG LEVEL SET = " + newlevel.ToString() + " ----");
+            if (newlevel != c_DebugLevel)
+            {
+               c_DebugLevel = newlevel;
+               // Clears any indentation left open by unmatched START messages.
+               indent = 0;
+               WrtMsg(1, "---- NEW DEBUG LEVEL SET = " + newlevel.ToString() + " ----");
+            }
          }
       }
 
@@ -63,7 +67,9 @@ namespace HyperV_Mon
                   // need to decrement indentation level BEFORE we do the rest of the logging
                   if (message.EndsWith("END") && indent > 0) { indent--; }
 
-                  string output = System.DateTime.Now.ToString() + "." + System.DateTime.Now.Millisecond.ToString("D3") + " ; ";
+                  // One clock reading, so the seconds and the milliseconds belong together.
+                  System.DateTime now = System.DateTime.Now;
+                  string output = now.ToString() + "." + now.Millisecond.ToString("D3") + " ; ";
 
                   for (int i = 0; i < indent; i++) { output += "  "; }
 
@@ -72,13 +78,16 @@ namespace HyperV_Mon
                   // new log is opened in append mode
                   c_filestream = new FileStream(c_Filename, FileMode.Append, FileAccess.Write);
                   // The file is reopened and closed on each message, so no handle stays open
-                  // between writes.
-                  c_filestream.Seek(0, SeekOrigin.End);
+                  // between writes, even when a write fails.
+                  try
+                  {
+                     c_filestream.Seek(0, SeekOrigin.End);
 
-                  StreamWriter w = new StreamWriter(c_filestream);
-                  w.WriteLine(output);
-                  w.Close();
-                  c_filestream.Close();
+                     StreamWriter w = new StreamWriter(c_filestream);
+                     w.WriteLine(output);
+                     w.Close();
+                  }
+                  finally { c_filestream.Close(); }
 
                   // and the indentation level AFTER we do the rest of the logging
                   if (message.EndsWith("START")  && indent < 25) { indent++; }
