@@ -1148,8 +1148,9 @@ namespace HyperV_Mon
                                 // The counter is cumulative, so the rate is the difference from
                                 // the previous poll, scaled from the poll interval to one second.
                                 // Example: 1500 now, 1000 before, 1000 ms interval gives (500 *
-                                // 1000) / 1000 = 500 per second.
-                                c_Memory.Memory_PagesInputPerSec = ((vIntermediate - c_Memory.Memory_PagesInputLast) * 1000) / ((UInt64)c_PollInterval);
+                                // 1000) / 1000 = 500 per second. A counter that restarted below
+                                // the previous value, as after a guest reboot, gives 0 this poll.
+                                c_Memory.Memory_PagesInputPerSec = (vIntermediate < c_Memory.Memory_PagesInputLast) ? 0 : ((vIntermediate - c_Memory.Memory_PagesInputLast) * 1000) / ((UInt64)c_PollInterval);
                                 // This is stored only after the rate is worked out, because the
                                 // next poll subtracts it as its previous value.
                                 c_Memory.Memory_PagesInputLast = vIntermediate;
@@ -1220,10 +1221,10 @@ namespace HyperV_Mon
                 {
                     string Query1 = "SELECT Capacity FROM Win32_PhysicalMemory WHERE Name != \"_Total\"";
                     ManagementObjectSearcher Searcher = new ManagementObjectSearcher(ConnectString2VM, Query1);
+                    // Memory saved as bytes, summed over all modules
+                    UInt64 cntr = 0;
                     foreach (ManagementObject wmi_HD in Searcher.Get())
                     {
-                        // Memory saved as bytes
-                        UInt64 cntr = 0;
                         try
                         {
                             cntr = cntr + Convert.ToUInt64(wmi_HD.GetPropertyValue("Capacity"));
@@ -1265,7 +1266,7 @@ namespace HyperV_Mon
                 {
                     newreadbytes = 0;
                     newwritebytes = 0;
-                    string Query1 = "SELECT FileReadBytesPersec,FileWriteBytesPersec FROM Win32_PerfFormattedData_PerfOS_System";
+                    string Query1 = "SELECT FileReadBytesPersec,FileWriteBytesPersec FROM Win32_PerfRawData_PerfOS_System";
                     ManagementObjectSearcher Searcher = new ManagementObjectSearcher(ConnectString, Query1);
                     // Amended qualifiers are turned off because only values are read. This keeps
                     // each query smaller.
@@ -1302,11 +1303,6 @@ namespace HyperV_Mon
                     C_IoInfo.System_FileReadBytes_Last = newreadbytes;
                     C_IoInfo.System_FileWriteBytes_PerSec = ((newwritebytes - C_IoInfo.System_FileWriteBytes_Last) * 1000) / ((UInt64)TimeIntervalmSec);
                     C_IoInfo.System_FileWriteBytes_Last = newwritebytes;
-                    // Record previous values
-                    C_IoInfo.System_FileReadBytes_Last = C_IoInfo.System_FileReadBytes_PerSec;
-                    C_IoInfo.System_FileReadBytes_PerSec = newreadbytes;
-                    C_IoInfo.System_FileWriteBytes_Last = C_IoInfo.System_FileWriteBytes_PerSec;
-                    C_IoInfo.System_FileWriteBytes_PerSec = newwritebytes;
                     // haveprevious turns true only on the second good poll, so a caller can skip
                     // the first rate, which has nothing to compare against.
                     if (C_IoInfo.isvalid == true)
