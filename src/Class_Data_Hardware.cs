@@ -50,15 +50,16 @@ namespace HyperV_Mon
             try
             {
                 string QueryString = "SELECT Manufacturer FROM Win32_BaseBoard";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString))
                 {
-                    // A null Manufacturer makes ToString throw, which is logged and the loop tries
-                    // the next instance.
-                    try { Data = MgtObj.GetPropertyValue("Manufacturer").ToString(); break; }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetBoardMaker2: " + exc.Message); }
+                    foreach (ManagementObject MgtObj in Searcher.Get())
+                    {
+                        // A null Manufacturer makes ToString throw, which is logged and the loop tries
+                        // the next instance.
+                        try { Data = MgtObj.GetPropertyValue("Manufacturer").ToString(); break; }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetBoardMaker2: " + exc.Message); }
+                    }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetBoardMaker1: " + exc.Message); }
             return Data;
@@ -72,13 +73,14 @@ namespace HyperV_Mon
             try
             {
                 string QueryString = "SELECT SerialNumber FROM Win32_Bios";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString))
                 {
-                    try { Data = MgtObj.GetPropertyValue("SerialNumber").ToString(); break; }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetBoardSerNo2: " + exc.Message); }
+                    foreach (ManagementObject MgtObj in Searcher.Get())
+                    {
+                        try { Data = MgtObj.GetPropertyValue("SerialNumber").ToString(); break; }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetBoardSerNo2: " + exc.Message); }
+                    }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetBoardSerNo1: " + exc.Message); }
             return Data;
@@ -89,23 +91,24 @@ namespace HyperV_Mon
             try
             {
                 string QueryString = "SELECT SMBIOSBIOSVersion,SoftwareElementID FROM Win32_Bios";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
-                string Data1 = "";
-                string Data2 = "";
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString))
                 {
-                    // A missing SMBIOS version is ignored silently, leaving Data1 empty, so the
-                    // result may read " (id)".
-                    try { Data1 = MgtObj.GetPropertyValue("SMBIOSBIOSVersion").ToString(); }
-                    catch { }
-                    try { Data2 = MgtObj.GetPropertyValue("SoftwareElementID").ToString(); }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetBiosVersion2: " + exc.Message); }
-                    // Joins both parts as "version (element id)", e.g. "2.1 (BIOS Date 1)"; only
-                    // the first instance is used.
-                    Data = Data1 + " (" + Data2 + ")";
-                    break;
+                    string Data1 = "";
+                    string Data2 = "";
+                    foreach (ManagementObject MgtObj in Searcher.Get())
+                    {
+                        // A missing SMBIOS version is ignored silently, leaving Data1 empty, so the
+                        // result may read " (id)".
+                        try { Data1 = MgtObj.GetPropertyValue("SMBIOSBIOSVersion").ToString(); }
+                        catch { }
+                        try { Data2 = MgtObj.GetPropertyValue("SoftwareElementID").ToString(); }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetBiosVersion2: " + exc.Message); }
+                        // Joins both parts as "version (element id)", e.g. "2.1 (BIOS Date 1)"; only
+                        // the first instance is used.
+                        Data = Data1 + " (" + Data2 + ")";
+                        break;
+                    }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetBiosVersion1: " + exc.Message); }
             return Data;
@@ -116,14 +119,15 @@ namespace HyperV_Mon
             try
             {
                 string QueryString = "SELECT ReleaseDate FROM Win32_Bios";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString))
                 {
-                    // ReleaseDate is returned as the raw WMI datetime string, with no parsing.
-                    try { Data = MgtObj.GetPropertyValue("ReleaseDate").ToString(); break; }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetReleaseDate2: " + exc.Message); }
+                    foreach (ManagementObject MgtObj in Searcher.Get())
+                    {
+                        // ReleaseDate is returned as the raw WMI datetime string, with no parsing.
+                        try { Data = MgtObj.GetPropertyValue("ReleaseDate").ToString(); break; }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetReleaseDate2: " + exc.Message); }
+                    }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetReleaseDate1: " + exc.Message); }
             return Data;
@@ -137,17 +141,18 @@ namespace HyperV_Mon
             try
             {
                 string QueryString = "SELECT Manufacturer, Model FROM Win32_ComputerSystem";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString))
                 {
-                    try { c_Mfg_Name = Convert.ToString(MgtObj.GetPropertyValue("Manufacturer")); }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetHardMfgInfo2: " + exc.Message); }
-                    // The break sits after Model, so a failed Model read moves on to the next
-                    // instance while keeping Manufacturer.
-                    try { c_Mfg_Model = Convert.ToString(MgtObj.GetPropertyValue("Model")); break; }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetHardMfgInfo3: " + exc.Message); }
+                    foreach (ManagementObject MgtObj in Searcher.Get())
+                    {
+                        try { c_Mfg_Name = Convert.ToString(MgtObj.GetPropertyValue("Manufacturer")); }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetHardMfgInfo2: " + exc.Message); }
+                        // The break sits after Model, so a failed Model read moves on to the next
+                        // instance while keeping Manufacturer.
+                        try { c_Mfg_Model = Convert.ToString(MgtObj.GetPropertyValue("Model")); break; }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetHardMfgInfo3: " + exc.Message); }
+                    }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetHardMfgInfo1: " + exc.Message); }
         }

@@ -73,13 +73,15 @@ namespace HyperV_Mon
             try
             {
                 string QueryString = "SELECT LogicalProcessors FROM Win32_PerfRawData_HvStats_HyperVHypervisor";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString))
+                using (ManagementObjectCollection Results = Searcher.Get())
                 {
-                    try { Data = Convert.ToInt32(MgtObj.GetPropertyValue("LogicalProcessors")); break; }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetLogicalProcessors2: " + exc.Message); }
+                    foreach (ManagementObject MgtObj in Results)
+                    {
+                        try { Data = Convert.ToInt32(MgtObj.GetPropertyValue("LogicalProcessors")); break; }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetLogicalProcessors2: " + exc.Message); }
+                    }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetLogicalProcessors1: " + exc.Message); }
             return Data;
@@ -90,13 +92,15 @@ namespace HyperV_Mon
             try
             {
                 string QueryString = "SELECT VirtualProcessors FROM Win32_PerfRawData_HvStats_HyperVHypervisor";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString))
+                using (ManagementObjectCollection Results = Searcher.Get())
                 {
-                    try { Data = Convert.ToInt32(MgtObj.GetPropertyValue("VirtualProcessors")); Window1.Mark_Good_Contact(); break; }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetVirtualProcessors2: " + exc.Message); Window1.Mark_Bad_Contact(); }
+                    foreach (ManagementObject MgtObj in Results)
+                    {
+                        try { Data = Convert.ToInt32(MgtObj.GetPropertyValue("VirtualProcessors")); Window1.Mark_Good_Contact(); break; }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetVirtualProcessors2: " + exc.Message); Window1.Mark_Bad_Contact(); }
+                    }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetVirtualProcessors1: " + exc.Message); Window1.Mark_Bad_Contact(); }
             return Data;
@@ -107,13 +111,15 @@ namespace HyperV_Mon
             try
             {
                 string QueryString = "SELECT Version FROM Win32_OperatingSystem";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString))
+                using (ManagementObjectCollection Results = Searcher.Get())
                 {
-                    try { Data = Convert.ToString(MgtObj.GetPropertyValue("Version")); break; }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetOperatingSystem2: " + exc.Message); }
+                    foreach (ManagementObject MgtObj in Results)
+                    {
+                        try { Data = Convert.ToString(MgtObj.GetPropertyValue("Version")); break; }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetOperatingSystem2: " + exc.Message); }
+                    }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetOperatingSystem1: " + exc.Message); }
             return Data;
@@ -125,17 +131,21 @@ namespace HyperV_Mon
         public bool GetLP_Cpu_UsageData()
         {
             bool Cont_OK = true;
+            // Released in the finally, also when the enumeration throws.
+            ManagementObjectSearcher Searcher = null;
+            ManagementObjectCollection Results = null;
             try
             {
                 // Every instance returns all counters, including _Total alongside the individual
                 // processors.
                 string QueryString = "SELECT * FROM  Win32_PerfRawData_HvStats_HyperVHypervisorLogicalProcessor";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
+                Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
                 // Counts only non-_Total instances, so _Total may appear anywhere in the result
                 // without shifting the index.
                 int CpuIndex = 0;
 
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                Results = Searcher.Get();
+                foreach (ManagementObject MgtObj in Results)
                 {
                     try
                     {
@@ -265,17 +275,18 @@ namespace HyperV_Mon
                             {
                                 // Counts per tick converted to per second, e.g. 5000 switches over
                                 // 20,000,000 ticks at 10,000,000 ticks per second gives 2500/s.
-                                // The product can overflow ulong with large deltas.
-                                C_CpuInfo_TotalLP.ContextSwitchesPerSecond = ContextSwitchesPerSecond_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                C_CpuInfo_TotalLP.C1TransitionsPersec = C1TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                C_CpuInfo_TotalLP.C2TransitionsPersec = C2TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                C_CpuInfo_TotalLP.C3TransitionsPersec = C3TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                C_CpuInfo_TotalLP.HardwareInterruptsPerSecond = HardwareInterruptsPerSecond_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                C_CpuInfo_TotalLP.InterProcessorInteruptsPersec = InterProcessorInteruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                C_CpuInfo_TotalLP.InterProcessorInteruptsSentPersec = InterProcessorInteruptsSentPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                C_CpuInfo_TotalLP.SchedulerInterruptsPersec = SchedulerInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                C_CpuInfo_TotalLP.TimerInterruptsPersec = TimerInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                C_CpuInfo_TotalLP.TotalInterruptsPersec = TotalInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
+                                // The product is taken as a double, so large deltas cannot
+                                // overflow it.
+                                C_CpuInfo_TotalLP.ContextSwitchesPerSecond = (ulong)(1.0 * ContextSwitchesPerSecond_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                C_CpuInfo_TotalLP.C1TransitionsPersec = (ulong)(1.0 * C1TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                C_CpuInfo_TotalLP.C2TransitionsPersec = (ulong)(1.0 * C2TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                C_CpuInfo_TotalLP.C3TransitionsPersec = (ulong)(1.0 * C3TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                C_CpuInfo_TotalLP.HardwareInterruptsPerSecond = (ulong)(1.0 * HardwareInterruptsPerSecond_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                C_CpuInfo_TotalLP.InterProcessorInteruptsPersec = (ulong)(1.0 * InterProcessorInteruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                C_CpuInfo_TotalLP.InterProcessorInteruptsSentPersec = (ulong)(1.0 * InterProcessorInteruptsSentPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                C_CpuInfo_TotalLP.SchedulerInterruptsPersec = (ulong)(1.0 * SchedulerInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                C_CpuInfo_TotalLP.TimerInterruptsPersec = (ulong)(1.0 * TimerInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                C_CpuInfo_TotalLP.TotalInterruptsPersec = (ulong)(1.0 * TotalInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
                             }
                             // Zero base delta means no measured interval, so the C-state share is
                             // reset to 0 rather than kept.
@@ -364,16 +375,16 @@ namespace HyperV_Mon
                                 }
                                 if (Timestamp_PerfTime_Delta != 0)
                                 {
-                                    c_CpuInfo_LPs[CpuIndex].ContextSwitchesPerSecond = ContextSwitchesPerSecond_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                    c_CpuInfo_LPs[CpuIndex].C1TransitionsPersec = C1TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                    c_CpuInfo_LPs[CpuIndex].C2TransitionsPersec = C2TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                    c_CpuInfo_LPs[CpuIndex].C3TransitionsPersec = C3TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                    c_CpuInfo_LPs[CpuIndex].HardwareInterruptsPerSecond = HardwareInterruptsPerSecond_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                    c_CpuInfo_LPs[CpuIndex].InterProcessorInteruptsPersec = InterProcessorInteruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                    c_CpuInfo_LPs[CpuIndex].InterProcessorInteruptsSentPersec = InterProcessorInteruptsSentPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                    c_CpuInfo_LPs[CpuIndex].SchedulerInterruptsPersec = SchedulerInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                    c_CpuInfo_LPs[CpuIndex].TimerInterruptsPersec = TimerInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
-                                    c_CpuInfo_LPs[CpuIndex].TotalInterruptsPersec = TotalInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta;
+                                    c_CpuInfo_LPs[CpuIndex].ContextSwitchesPerSecond = (ulong)(1.0 * ContextSwitchesPerSecond_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].C1TransitionsPersec = (ulong)(1.0 * C1TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].C2TransitionsPersec = (ulong)(1.0 * C2TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].C3TransitionsPersec = (ulong)(1.0 * C3TransitionsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].HardwareInterruptsPerSecond = (ulong)(1.0 * HardwareInterruptsPerSecond_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].InterProcessorInteruptsPersec = (ulong)(1.0 * InterProcessorInteruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].InterProcessorInteruptsSentPersec = (ulong)(1.0 * InterProcessorInteruptsSentPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].SchedulerInterruptsPersec = (ulong)(1.0 * SchedulerInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].TimerInterruptsPersec = (ulong)(1.0 * TimerInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].TotalInterruptsPersec = (ulong)(1.0 * TotalInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
                                 }
                                 if (PercentC1Time_Base_Delta > 0)
                                 { c_CpuInfo_LPs[CpuIndex].Pct_C1Time = (double)((PercentC1Time_Delta * 100d) / (double)PercentC1Time_Base_Delta); }
@@ -388,12 +399,10 @@ namespace HyperV_Mon
                                 else
                                 { c_CpuInfo_LPs[CpuIndex].Pct_C3Time = 0; }
 
-                                // Weighted by the _Total idle share, not this processor's, and
-                                // that value is from this sample only if _Total came earlier in
-                                // the result.
-                                c_CpuInfo_LPs[CpuIndex].Pct_C1TimeVsTotal = (c_CpuInfo_LPs[CpuIndex].Pct_C1Time * C_CpuInfo_TotalLP.Cpu_Pct_Idle) / 100;
-                                c_CpuInfo_LPs[CpuIndex].Pct_C2TimeVsTotal = (c_CpuInfo_LPs[CpuIndex].Pct_C2Time * C_CpuInfo_TotalLP.Cpu_Pct_Idle) / 100;
-                                c_CpuInfo_LPs[CpuIndex].Pct_C3TimeVsTotal = (c_CpuInfo_LPs[CpuIndex].Pct_C3Time * C_CpuInfo_TotalLP.Cpu_Pct_Idle) / 100;
+                                // Weighted by this processor's own idle share, computed above.
+                                c_CpuInfo_LPs[CpuIndex].Pct_C1TimeVsTotal = (c_CpuInfo_LPs[CpuIndex].Pct_C1Time * c_CpuInfo_LPs[CpuIndex].Cpu_Pct_Idle) / 100;
+                                c_CpuInfo_LPs[CpuIndex].Pct_C2TimeVsTotal = (c_CpuInfo_LPs[CpuIndex].Pct_C2Time * c_CpuInfo_LPs[CpuIndex].Cpu_Pct_Idle) / 100;
+                                c_CpuInfo_LPs[CpuIndex].Pct_C3TimeVsTotal = (c_CpuInfo_LPs[CpuIndex].Pct_C3Time * c_CpuInfo_LPs[CpuIndex].Cpu_Pct_Idle) / 100;
 
                                 c_CpuInfo_LPs[CpuIndex].ParkingStatus = ParkingStatus;
                                 c_CpuInfo_LPs[CpuIndex].Prev_Cpu_Guest = CPU_Guest;
@@ -437,9 +446,13 @@ namespace HyperV_Mon
                         Cont_OK = false;
                     }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: GetLP_Cpu_UsageData1: " + exc.Message); }
+            finally
+            {
+                if (Results != null) { Results.Dispose(); }
+                if (Searcher != null) { Searcher.Dispose(); }
+            }
             return Cont_OK;
         }
         /// <summary>
@@ -450,18 +463,20 @@ namespace HyperV_Mon
             try
             {
                 string QueryString = "SELECT CurrentClockSpeed, MaxClockSpeed FROM Win32_Processor";
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString);
-                foreach (ManagementObject MgtObj in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher(c_WmiConnectName, QueryString))
+                using (ManagementObjectCollection Results = Searcher.Get())
                 {
-                    try
+                    foreach (ManagementObject MgtObj in Results)
                     {
-                        C_CpuInfo_TotalLP.Proc_Curr_Frequency = Convert.ToInt32(MgtObj.GetPropertyValue("CurrentClockSpeed"));
-                        C_CpuInfo_TotalLP.Proc_Max_Frequency = Convert.ToInt32(MgtObj.GetPropertyValue("MaxClockSpeed"));
-                        break;
+                        try
+                        {
+                            C_CpuInfo_TotalLP.Proc_Curr_Frequency = Convert.ToInt32(MgtObj.GetPropertyValue("CurrentClockSpeed"));
+                            C_CpuInfo_TotalLP.Proc_Max_Frequency = Convert.ToInt32(MgtObj.GetPropertyValue("MaxClockSpeed"));
+                            break;
+                        }
+                        catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: Get_CpuFrequencyFromRoot2: " + exc.Message); }
                     }
-                    catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: Get_CpuFrequencyFromRoot2: " + exc.Message); }
                 }
-                Searcher.Dispose();
             }
             catch (Exception exc) { Window1.DbgLog.WrtMsg(1, "Err: Get_CpuFrequencyFromRoot1: " + exc.Message); }
         }

@@ -118,6 +118,8 @@ namespace HyperV_Mon
             // end.
             ClearUpdatedFlags();
 
+            // Released in the finally, also when the query throws.
+            ManagementObjectSearcher searcher = null;
             try
             {
                 // Backslashes and double quotes are escaped so the server name cannot break out of
@@ -127,18 +129,20 @@ namespace HyperV_Mon
                 // the hosted-dependency associators below.
                 string query = "SELECT * FROM Msvm_ComputerSystem WHERE Name = \"" + safeName + "\"";
 
-                ManagementObjectSearcher searcher =
+                searcher =
                     new ManagementObjectSearcher(this.c_WmiVirtualizationV2, query);
 
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
+                    // Released in the finally, also when the enumeration throws.
+                    ManagementObjectSearcher mySearcher = null;
                     try
                     {
                         // MSVM_HostedDependency says that VMs are dependent on the host computer (this system).
                         // To obtain this information, we use "Associator" to delve into all of the assocated classes.
 
                         string myQuery = @"ASSOCIATORS OF {" + queryObj.Path + @"} WHERE AssocClass = Msvm_HostedDependency";
-                        ManagementObjectSearcher mySearcher =
+                        mySearcher =
                             new ManagementObjectSearcher(this.c_WmiVirtualizationV2, myQuery);
 
                         foreach (ManagementObject myQueryObj in mySearcher.Get())
@@ -406,7 +410,6 @@ namespace HyperV_Mon
                                 iOld++;
                             }
                         } // foreach VM - part 2 using mySearcher.
-                        mySearcher.Dispose();
 
                         // Set only after a host entry's associators were read without error; any
                         // success skips the fallback partition query.
@@ -416,13 +419,19 @@ namespace HyperV_Mon
                     {
                         Window1.DbgLog.WrtMsg(1, "Err: VMs GetMsvm_ComputerSystem2: " + e.Message);
                     }
+                    finally
+                    {
+                        if (mySearcher != null) { mySearcher.Dispose(); }
+                    }
                 }
-
-                searcher.Dispose();
             }
             catch (Exception e)
             {
                 Window1.DbgLog.WrtMsg(1, "Err: VMs GetMsvm_ComputerSystem1: " + e.Message);
+            }
+            finally
+            {
+                if (searcher != null) { searcher.Dispose(); }
             }
 
             // Fallback path: VM names come from the hypervisor partition counters instead of the
@@ -434,7 +443,7 @@ namespace HyperV_Mon
                 try
                 {
                     string query = "SELECT Name FROM Win32_PerfRawData_HvStats_HyperVHypervisorPartition";
-                    ManagementObjectSearcher searcher =
+                    searcher =
                         new ManagementObjectSearcher(this.c_WmiConnectName, query);
 
                     foreach (ManagementObject queryObj in searcher.Get())
@@ -449,6 +458,9 @@ namespace HyperV_Mon
                                 // Name looks like: 3CCB1540-5CF2-4f9e-895F-E8E3FEF346C0:Hyper-V_Mon_AddRemovTestB_10/10/2012_4:27:25_PM
 
                                 string[] name_parts = name.Split(':');
+                                // Counter names carry "[" and "]" where the VM name has "(" and ")";
+                                // the name is kept as the VM has it, as the processor passes expect.
+                                name_parts[0] = name_parts[0].Replace("[", "(").Replace("]", ")");
 
                                 // See if this "VM" is already in the collection.
                                 // Can we use a cast/convert that also does a search/find? Class<t> Add &Array[] { i }?  Nah.
@@ -518,14 +530,15 @@ namespace HyperV_Mon
                             Window1.DbgLog.WrtMsg(1, "Err: VMs GetHvPartion2: " + e.Message);
                         }
                     } // foreach VM
-
-                    searcher.Dispose();
-                    
                 }
                 catch (Exception e)  // HvPartition query.
                 {
                     Window1.DbgLog.WrtMsg(1, "Err: VMs GetHvPartition1: " + e.Message);
 
+                }
+                finally
+                {
+                    if (searcher != null) { searcher.Dispose(); }
                 }
             }
 

@@ -112,19 +112,21 @@ namespace HyperV_Mon
             try
             {
                 string WmiQryStr = "SELECT * FROM Win32_PerfFormattedData_HvStats_HyperVHypervisorRootVirtualProcessor WHERE Name != \"_Total\"";
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(c_WmiConnectName, WmiQryStr);
-                foreach (ManagementObject share in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(c_WmiConnectName, WmiQryStr))
+                using (ManagementObjectCollection Results = searcher.Get())
                 {
-                    try
+                    foreach (ManagementObject share in Results)
                     {
-                        NumVirtualProcessors++;
-                    }
-                    catch (Exception e)
-                    {
-                        Window1.DbgLog.WrtMsg(1, "Err: GetNumVirtualProcessors2: " + e.Message);
+                        try
+                        {
+                            NumVirtualProcessors++;
+                        }
+                        catch (Exception e)
+                        {
+                            Window1.DbgLog.WrtMsg(1, "Err: GetNumVirtualProcessors2: " + e.Message);
+                        }
                     }
                 }
-                searcher.Dispose();
             }
             catch (Exception e)
             {

@@ -88,62 +88,60 @@ namespace HyperV_Mon
                 // The name is escaped so quotes or backslashes in a machine name cannot break the
                 // WQL string literal.
                 string queryStr = string.Format("select * from Msvm_ComputerSystem where ElementName = '{0}'", EscapeWql(vmName));
-                ManagementObjectSearcher ResourceSearcher = new ManagementObjectSearcher(ms, new ObjectQuery(queryStr));
-
-                ManagementObjectCollection RecourceObjects = ResourceSearcher.Get();
-
-                // Several machines may share an ElementName; the FQDN of each running one is
-                // appended with no separator.
-                foreach (ManagementObject res in RecourceObjects)
+                using (ManagementObjectSearcher ResourceSearcher = new ManagementObjectSearcher(ms, new ObjectQuery(queryStr)))
+                using (ManagementObjectCollection RecourceObjects = ResourceSearcher.Get())
                 {
-                    if (VMRunning(res))
+                    // Several machines may share an ElementName; the FQDN of the last running one
+                    // is kept.
+                    foreach (ManagementObject res in RecourceObjects)
+                    using (res)
                     {
-                        //Msvm_KvpExchangeComponent
-                        ManagementObjectCollection KVPObjects = res.GetRelated("Msvm_KvpExchangeComponent");
-                        // Exactly one KVP exchange component is expected; any other count throws
-                        // into the empty catch, so the result is whatever was appended before.
-                        if (KVPObjects.Count != 1)
+                        if (VMRunning(res))
                         {
-                            throw new Exception(string.Format("{0} instance of Msvm_KvpExchangeComponent was found", KVPObjects.Count));
-                        }
-
-                        foreach (ManagementObject kvp in KVPObjects)
-                        {
-                            // Each item is a separate XML INSTANCE document holding one Name/Data
-                            // property pair.
-                            foreach (string strItem in (String[])kvp["GuestIntrinsicExchangeItems"])
+                            //Msvm_KvpExchangeComponent
+                            using (ManagementObjectCollection KVPObjects = res.GetRelated("Msvm_KvpExchangeComponent"))
                             {
-                                StringReader stringReader = new StringReader(strItem);
-                                XPathDocument doc = new XPathDocument(stringReader);
-                                XPathNavigator xpn = doc.CreateNavigator();
-
-                                //see if Name=FullyQualifiedDomainName
-                                string queryName = "/INSTANCE/PROPERTY[@NAME='Name']/VALUE[child::text() = 'FullyQualifiedDomainName']";
-                                xpn = (XPathNavigator)xpn.SelectSingleNode(queryName);
-
-                                if (xpn != null)
+                                // Exactly one KVP exchange component is expected; any other count throws
+                                // into the empty catch, so the result is whatever was found before.
+                                if (KVPObjects.Count != 1)
                                 {
-                                    //move this node back to select Data value
-                                    string fields = "/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()";
-                                    // The path is absolute, so it selects the Data of the same
-                                    // document and not a child of the matched Name node.
-                                    xpn = (XPathNavigator)xpn.SelectSingleNode(fields);
-                                    FQDN = FQDN + (string)xpn.Value;
-                                    // Stops at the first item whose Name is
-                                    // FullyQualifiedDomainName.
-                                    break;
+                                    throw new Exception(string.Format("{0} instance of Msvm_KvpExchangeComponent was found", KVPObjects.Count));
+                                }
+
+                                foreach (ManagementObject kvp in KVPObjects)
+                                using (kvp)
+                                {
+                                    // Each item is a separate XML INSTANCE document holding one Name/Data
+                                    // property pair.
+                                    foreach (string strItem in (String[])kvp["GuestIntrinsicExchangeItems"])
+                                    {
+                                        StringReader stringReader = new StringReader(strItem);
+                                        XPathDocument doc = new XPathDocument(stringReader);
+                                        XPathNavigator xpn = doc.CreateNavigator();
+
+                                        //see if Name=FullyQualifiedDomainName
+                                        string queryName = "/INSTANCE/PROPERTY[@NAME='Name']/VALUE[child::text() = 'FullyQualifiedDomainName']";
+                                        xpn = (XPathNavigator)xpn.SelectSingleNode(queryName);
+
+                                        if (xpn != null)
+                                        {
+                                            //move this node back to select Data value
+                                            string fields = "/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()";
+                                            // The path is absolute, so it selects the Data of the same
+                                            // document and not a child of the matched Name node.
+                                            xpn = (XPathNavigator)xpn.SelectSingleNode(fields);
+                                            FQDN = (string)xpn.Value;
+                                            // Stops at the first item whose Name is
+                                            // FullyQualifiedDomainName.
+                                            break;
+                                        }
+                                    }
+
                                 }
                             }
-
                         }
                     }
-                    // Disposal happens only on the normal path; an exception skips these Dispose
-                    // calls.
-                    res.Dispose();
                 }
-
-                RecourceObjects.Dispose();
-                ResourceSearcher.Dispose();
             }
             catch
             {
@@ -175,50 +173,50 @@ namespace HyperV_Mon
                 }
 
                 string queryStr = string.Format("select * from Msvm_ComputerSystem where ElementName = '{0}'", EscapeWql(vmName));
-                ManagementObjectSearcher ResourceSearcher = new ManagementObjectSearcher(ms, new ObjectQuery(queryStr));
-
-                ManagementObjectCollection RecourceObjects = ResourceSearcher.Get();
-
-                foreach (ManagementObject res in RecourceObjects)
+                using (ManagementObjectSearcher ResourceSearcher = new ManagementObjectSearcher(ms, new ObjectQuery(queryStr)))
+                using (ManagementObjectCollection RecourceObjects = ResourceSearcher.Get())
                 {
-                    if (VMRunning(res))
+                    foreach (ManagementObject res in RecourceObjects)
+                    using (res)
                     {
-                        //Msvm_KvpExchangeComponent
-                        ManagementObjectCollection KVPObjects = res.GetRelated("Msvm_KvpExchangeComponent");
-                        if (KVPObjects.Count != 1)
+                        if (VMRunning(res))
                         {
-                            throw new Exception(string.Format("{0} instance of Msvm_KvpExchangeComponent was found", KVPObjects.Count));
-                        }
-
-                        foreach (ManagementObject kvp in KVPObjects)
-                        {
-                            foreach (string strItem in (String[])kvp["GuestIntrinsicExchangeItems"])
+                            //Msvm_KvpExchangeComponent
+                            using (ManagementObjectCollection KVPObjects = res.GetRelated("Msvm_KvpExchangeComponent"))
                             {
-                                StringReader stringReader = new StringReader(strItem);
-                                XPathDocument doc = new XPathDocument(stringReader);
-                                XPathNavigator xpn = doc.CreateNavigator();
-
-                                //see if Name=FullyQualifiedDomainName
-                                string queryName = "/INSTANCE/PROPERTY[@NAME='Name']/VALUE[child::text() = 'FullyQualifiedDomainName']";
-                                xpn = (XPathNavigator)xpn.SelectSingleNode(queryName);
-
-                                if (xpn != null)
+                                if (KVPObjects.Count != 1)
                                 {
-                                    //move this node back to select Data value
-                                    string fields = "/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()";
-                                    xpn = (XPathNavigator)xpn.SelectSingleNode(fields);
-                                    FQDN = FQDN + (string)xpn.Value;
-                                    break;
+                                    throw new Exception(string.Format("{0} instance of Msvm_KvpExchangeComponent was found", KVPObjects.Count));
+                                }
+
+                                foreach (ManagementObject kvp in KVPObjects)
+                                using (kvp)
+                                {
+                                    foreach (string strItem in (String[])kvp["GuestIntrinsicExchangeItems"])
+                                    {
+                                        StringReader stringReader = new StringReader(strItem);
+                                        XPathDocument doc = new XPathDocument(stringReader);
+                                        XPathNavigator xpn = doc.CreateNavigator();
+
+                                        //see if Name=FullyQualifiedDomainName
+                                        string queryName = "/INSTANCE/PROPERTY[@NAME='Name']/VALUE[child::text() = 'FullyQualifiedDomainName']";
+                                        xpn = (XPathNavigator)xpn.SelectSingleNode(queryName);
+
+                                        if (xpn != null)
+                                        {
+                                            //move this node back to select Data value
+                                            string fields = "/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()";
+                                            xpn = (XPathNavigator)xpn.SelectSingleNode(fields);
+                                            FQDN = (string)xpn.Value;
+                                            break;
+                                        }
+                                    }
+
                                 }
                             }
-
                         }
                     }
-                    res.Dispose();
                 }
-
-                RecourceObjects.Dispose();
-                ResourceSearcher.Dispose();
             }
             catch
             {
