@@ -175,6 +175,8 @@ namespace HyperV_Mon {
 			DbgLog.WrtMsg(5,"Teardown_A_HVMON()START");
 			// The one-shot timer may not have fired yet when the host changes quickly.
 			dt_Init.Stop();		// in case is still running
+			// DetermineStatics starts a new display timer after the rebuild.
+			if (dt!=null) dt.Stop();
 			RemoveHardware();
 			DbgLog.WrtMsg(10,"Teardown_A_HVMON()Hardware_Removed");
 			RemoveHv_Volitile_LPs();
@@ -205,10 +207,9 @@ namespace HyperV_Mon {
 		}
 		 
 		/// <summary>
-		/// One-shot handler: it stops its own timer at once, so it runs a single time per
-		/// initialization. The background worker and the display timer are started even when
-		/// drawing fails. In that case is_initialized stays false, and both timer paths only log
-		/// until an initialization succeeds.
+		/// Initial timer handler: it stops its own timer at once. When drawing fails, the partial
+		/// drawing is removed and the timer started again, so it retries every TimerInitialmSec;
+		/// the background worker and the display timer are started after the first success.
 		/// </summary>
 		public void DetermineStatics(Object sender, EventArgs e) { 
 			DbgLog.WrtMsg(5,"DetermineStatics()START");
@@ -223,8 +224,14 @@ namespace HyperV_Mon {
 			catch (Exception Ex)  {
 				L_Root_Debug.Content="Err: DetermineStatics:"+Ex.Message;
 				if (DbgLog!=null) DbgLog.WrtMsg(1,"Err: DetermineStatics:"+Ex.Message);
+				RemoveHardware();
+				RemoveHv_Volitile_LPs();
+				RemoveRVPs();
+				dt_Init.Start();		// try again
+				DbgLog.WrtMsg(5,"DetermineStatics()END");
+				return;
 			}
-			// The worker is started only after is_initialized may be set, so its first ticks can
+			// The worker is started only after is_initialized is set, so its first ticks can
 			// already collect data.
 			Foreground_Initialize_BackgroundWorker();				// after initializing
 			// set up a timer to use interval of TimeInterval
@@ -428,7 +435,7 @@ namespace HyperV_Mon {
 					DbgLog.WrtMsg(3,"Hostname Change to "+PropDialog.c_FinalHostname);
 					// The old display timer is dropped because DetermineStatics creates a new one
 					// after the rebuild.
-					dt.Stop();		// stop the timer - there is a timing race between hostname and time interval
+					if (dt!=null) dt.Stop();		// stop the timer - there is a timing race between hostname and time interval
 					dt=null;
 					Teardown_A_HVMON();
 					DbgLog.WrtMsg(3,"After Teardown");
@@ -447,13 +454,18 @@ namespace HyperV_Mon {
 				} else if (TimeIntervalmSec!=PropDialog.c_FinalTimerMs) {
 					DbgLog.WrtMsg(3,"Timer change to "+PropDialog.c_FinalTimerMs);
 					// The timer is stopped while its Interval is replaced and then started again.
-					// The host does not change, so no rebuild is needed here.
-					dt.Stop();
+					// The host does not change, so no rebuild is needed here. Before the first
+					// drawing succeeds there is no timer yet; it is made with the new interval.
+					if (dt!=null) dt.Stop();
 					TimeIntervalmSec=PropDialog.c_FinalTimerMs;
 					DebugLevel=PropDialog.c_DebugLevel;
 					DbgLog.ChangeDebugLevel(DebugLevel);
-					dt.Interval = new TimeSpan(0,0,0,0,TimeIntervalmSec);
-					dt.Start();
+					if (dt!=null) {
+						dt.Interval = new TimeSpan(0,0,0,0,TimeIntervalmSec);
+						dt.Start();
+					}
+					// The collection timer too, as the rates are computed over this interval.
+					if (BG_dt!=null) BG_dt.Interval=TimeIntervalmSec;
 					DbgLog.WrtMsg(3,"TimerChange done");
 					UseScrollBars=PropDialog.c_EnableScrolling;
 					ExportConfigToRegistry();
@@ -492,7 +504,8 @@ namespace HyperV_Mon {
 			}
 			catch {}
 			try {
-				ScrollCandidate=Convert.ToBoolean(Registry.GetValue(REG_USER_KEY,REG_LAST_SCROLL,UseScrollBars));
+				// GetValue gives null while the key does not exist yet, so the default stays.
+				ScrollCandidate=Convert.ToBoolean(Registry.GetValue(REG_USER_KEY,REG_LAST_SCROLL,UseScrollBars) ?? UseScrollBars);
 				UseScrollBars=ScrollCandidate;
 			}
 			catch {}
@@ -627,12 +640,15 @@ namespace HyperV_Mon {
 		// loop forever or until the thread is told to cancel.
 		private void BG_DoWork(object sender, DoWorkEventArgs e) {
 			DbgLog.WrtMsg(BG_DebugBaseLevel,"BG_DoWork starting with timer "+TimeIntervalmSec);
-			BG_dt=new System.Timers.Timer(TimeIntervalmSec);
+			System.Timers.Timer Worker_dt=new System.Timers.Timer(TimeIntervalmSec);
+			BG_dt=Worker_dt;
 			BG_dt.Elapsed+=new System.Timers.ElapsedEventHandler(BG_OnTimer);
 		    BG_dt.Enabled=true;
 			
 			DbgLog.WrtMsg(BG_DebugBaseLevel,"BG_DoWork waiting on signal to shut down");
 			BG_sem.WaitOne();
+			// Stops this worker's own timer, not one that a newer worker has made since.
+			Worker_dt.Dispose();
 			DbgLog.WrtMsg(BG_DebugBaseLevel,"BG_DoWork received signal to shut down");
 		}
 		
@@ -1180,8 +1196,8 @@ public void ShowVMs() {
         // Remove outdated old VMs, one at a time, until none is left
         Boolean Removed;
         // After each RemoveAt the indices shift, so the scan restarts after every removal until a
-        // full pass removes nothing. The matching data entry is removed at the same index to keep
-        // both lists aligned.
+        // full pass removes nothing. The matching data entry, if any is left, is removed by name, so
+        // no other VM's data goes with it.
         do {
             Removed = false;
             try {
@@ -1189,8 +1205,8 @@ public void ShowVMs() {
                     if (!My_VMs[i].IsUpdatedFlag()) {
                         DbgLog.WrtMsg(2, "ShowVMs: Old VM To be removed " + My_VMs[i].GetName());
                         CNV_VMs.Children.Remove(My_VMs[i].GetImage());
+                        CD_VMs.c_CD_VMs.Remove(CD_VMs.Find(My_VMs[i].GetName()));
                         My_VMs.RemoveAt(i);
-                        CD_VMs.c_CD_VMs.RemoveAt(i);
                         Removed = true;
                         break;
                     }
@@ -1242,7 +1258,7 @@ public void ShowVMs() {
                 case HV_EnabledStates.Starting:    CD_VMs.c_CD_VMs[i].c_DisplayCategory = VMDispCategories.VMC_UsingResources; AlphaInsertToList(VM_DspLists[1], CD_VMs.c_CD_VMs[i].c_VM_Name); break;
                 case HV_EnabledStates.Starting2:   CD_VMs.c_CD_VMs[i].c_DisplayCategory = VMDispCategories.VMC_UsingResources; AlphaInsertToList(VM_DspLists[1], CD_VMs.c_CD_VMs[i].c_VM_Name); break;
                 case HV_EnabledStates.Stopping:    CD_VMs.c_CD_VMs[i].c_DisplayCategory = VMDispCategories.VMC_UsingResources; AlphaInsertToList(VM_DspLists[1], CD_VMs.c_CD_VMs[i].c_VM_Name); break;
-                case HV_EnabledStates.Suspended:   CD_VMs.c_CD_VMs[i].c_DisplayCategory = VMDispCategories.VMC_Saved;          AlphaInsertToList(VM_DspLists[1], CD_VMs.c_CD_VMs[i].c_VM_Name); break;
+                case HV_EnabledStates.Suspended:   CD_VMs.c_CD_VMs[i].c_DisplayCategory = VMDispCategories.VMC_Saved;          AlphaInsertToList(VM_DspLists[2], CD_VMs.c_CD_VMs[i].c_VM_Name); break;
                 case HV_EnabledStates.Unknown:
                 case HV_EnabledStates.UnknownEnabledState:
                 case HV_EnabledStates.UnknownEnabledState2:
@@ -1312,19 +1328,19 @@ public void ShowVMs() {
 
             if (CDVM_Info != null) {
                 My_VMs[i].UpdateDisplay(CDVM_Info);
-                if (DebugLevel >= 10 && CD_VMs.c_CD_VMs[i].c_Proc_List != null) {
-                    for (int j = 0; j < CD_VMs.c_CD_VMs[i].c_Proc_List.Count; j++) {
-                        String Aline = CD_VMs.c_CD_VMs[i].c_VM_Name + "[" + j.ToString() + "] "
-                            + "Gu=" + CD_VMs.c_CD_VMs[i].c_Proc_List[j].Prev_Cpu_Guest.ToString()
-                            + " Hv=" + CD_VMs.c_CD_VMs[i].c_Proc_List[j].Prev_Cpu_Hypervisor.ToString()
-                            + " Tu=" + CD_VMs.c_CD_VMs[i].c_Proc_List[j].Prev_Cpu_TotalUsed.ToString()
-                            + " Ts=" + CD_VMs.c_CD_VMs[i].c_Proc_List[j].Prev_Timestamp_PerfTime.ToString()
-                            + " Ts/F=" + (CD_VMs.c_CD_VMs[i].c_Proc_List[j].Prev_Frequency_PerfTime / CD_VMs.c_CD_VMs[i].c_Proc_List[j].Prev_Timestamp_PerfTime).ToString()
-                            + " Inraw=" + CD_VMs.c_CD_VMs[i].c_Proc_List[j].Prev_TotalIntercepts.ToString()
-                            + " Inps=" + CD_VMs.c_CD_VMs[i].c_Proc_List[j].TotalInterceptsPersec.ToString()
-                            + " t%=" + CD_VMs.c_CD_VMs[i].c_Proc_List[j].Cpu_Pct_TotalUsed.ToString()
-                            + " g%=" + CD_VMs.c_CD_VMs[i].c_Proc_List[j].Cpu_Pct_Guest.ToString()
-                            + " h%=" + CD_VMs.c_CD_VMs[i].c_Proc_List[j].Cpu_Pct_Hypervisor.ToString();
+                if (DebugLevel >= 10 && CDVM_Info.c_Proc_List != null) {
+                    for (int j = 0; j < CDVM_Info.c_Proc_List.Count; j++) {
+                        String Aline = CDVM_Info.c_VM_Name + "[" + j.ToString() + "] "
+                            + "Gu=" + CDVM_Info.c_Proc_List[j].Prev_Cpu_Guest.ToString()
+                            + " Hv=" + CDVM_Info.c_Proc_List[j].Prev_Cpu_Hypervisor.ToString()
+                            + " Tu=" + CDVM_Info.c_Proc_List[j].Prev_Cpu_TotalUsed.ToString()
+                            + " Ts=" + CDVM_Info.c_Proc_List[j].Prev_Timestamp_PerfTime.ToString()
+                            + " Ts/F=" + (CDVM_Info.c_Proc_List[j].Prev_Frequency_PerfTime / CDVM_Info.c_Proc_List[j].Prev_Timestamp_PerfTime).ToString()
+                            + " Inraw=" + CDVM_Info.c_Proc_List[j].Prev_TotalIntercepts.ToString()
+                            + " Inps=" + CDVM_Info.c_Proc_List[j].TotalInterceptsPersec.ToString()
+                            + " t%=" + CDVM_Info.c_Proc_List[j].Cpu_Pct_TotalUsed.ToString()
+                            + " g%=" + CDVM_Info.c_Proc_List[j].Cpu_Pct_Guest.ToString()
+                            + " h%=" + CDVM_Info.c_Proc_List[j].Cpu_Pct_Hypervisor.ToString();
                         DbgLog.WrtMsg(10, Aline);
                     }
                 }

@@ -51,16 +51,16 @@ namespace HyperV_Mon
 
             this.hypervisorName.Content = cdvm.c_Server_Name;
             // A process ID of 0 is shown as "n/a" rather than as a number.
-            if (cdvm.C_ComputerSystem.ProcessId != 0)
+            if (cdvm.C_ComputerSystem != null && cdvm.C_ComputerSystem.ProcessId != 0)
                 this.hypervisorPID.Content = cdvm.C_ComputerSystem.ProcessId.ToString();
             else
                 this.hypervisorPID.Content = "n/a";
             this.vmName.Content = cdvm.c_VM_Name;
             this.dnsName.Content = cdvm.c_Dns_Name;
-            this.nameAsGuid.Content = cdvm.C_ComputerSystem.NameAsGuid;
+            this.nameAsGuid.Content = (cdvm.C_ComputerSystem != null) ? cdvm.C_ComputerSystem.NameAsGuid : "n/a";
             // DateTime.MinValue marks a time that was never set, so it is shown as "n/a". The
             // install date and last replication time follow the same rule.
-            if (cdvm.C_ComputerSystem.TimeOfLastConfigurationChange.Equals(DateTime.MinValue))
+            if (cdvm.C_ComputerSystem == null || cdvm.C_ComputerSystem.TimeOfLastConfigurationChange.Equals(DateTime.MinValue))
                 this.lastConfigChange.Content = "n/a";
             else
                 this.lastConfigChange.Content = cdvm.C_ComputerSystem.TimeOfLastConfigurationChange.ToLongDateString() + " " + cdvm.C_ComputerSystem.TimeOfLastConfigurationChange.ToLongTimeString();
@@ -70,7 +70,7 @@ namespace HyperV_Mon
             this.osVersion.Content = cdvm.C_Class_KvpGuestIntrinsicExchangeItems.OSVersion;
             this.processorArchitecture.Content = cdvm.C_Class_KvpGuestIntrinsicExchangeItems.ProcessorArchitecture;
             this.integrationServices.Content = cdvm.C_Class_KvpGuestIntrinsicExchangeItems.IntegrationServicesVersion;
-            if (cdvm.C_ComputerSystem.InstallDate.Equals(DateTime.MinValue))
+            if (cdvm.C_ComputerSystem == null || cdvm.C_ComputerSystem.InstallDate.Equals(DateTime.MinValue))
                 this.installDateField.Content = "n/a";
             else
                 this.installDateField.Content = cdvm.C_ComputerSystem.InstallDate.ToLongDateString() + " " + cdvm.C_ComputerSystem.InstallDate.ToLongTimeString();
@@ -97,9 +97,16 @@ namespace HyperV_Mon
                 this.physical.Content = cdvm.C_DynMemory.PhysicalMemory.ToString();
                 this.visible.Content = cdvm.C_DynMemory.GuestVisiblePhysicalMemory.ToString();
                 // Used is derived as guest visible minus available. For example, 4096 visible and
-                // 1024 available shows 3072.
-                this.usedmem.Content = (cdvm.C_DynMemory.GuestVisiblePhysicalMemory - cdvm.c_Memory.Memory_Avail).ToString();
-                this.available.Content = cdvm.c_Memory.Memory_Avail.ToString();
+                // 1024 available shows 3072. Without availability data it shows "n/a".
+                if (cdvm.c_Memory != null)
+                {
+                    this.usedmem.Content = (cdvm.C_DynMemory.GuestVisiblePhysicalMemory - cdvm.c_Memory.Memory_Avail).ToString();
+                    this.available.Content = cdvm.c_Memory.Memory_Avail.ToString();
+                }
+                else
+                {
+                    this.usedmem.Content = "n/a";
+                }
                 this.pressure.Content = "Current = " + cdvm.C_DynMemory.CurrentPressure.ToString() + "\nAverage = " +
                     cdvm.C_DynMemory.AveragePressure.ToString() + "\nMinimum = " + cdvm.C_DynMemory.MinimumPressure.ToString() + "\nMaximum = " + cdvm.C_DynMemory.MaximumPressure.ToString();
             }
@@ -358,6 +365,7 @@ namespace HyperV_Mon
                 this.NetworkAdapters.Items.Clear();
                 System.Windows.Controls.TreeViewItem AdapterNode = new System.Windows.Controls.TreeViewItem();
                 AdapterNode.Header = "No Adapters Found.";
+                this.NetworkAdapters.Items.Add(AdapterNode);
             }
 
             if (cdvm.C_ComputerSystem != null)
