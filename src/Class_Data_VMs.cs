@@ -607,7 +607,7 @@ namespace HyperV_Mon
                             {
                                 // WMI names carry "[" and "]" where the VM name has "(" and ")",
                                 // so the name is mapped back before comparing; both processor
-                                // passes must use the same mapping.
+                                // passes and the fallback VM list must use the same mapping.
                                 if (name_parts[0].Replace("[", "(").Replace("]", ")").Equals(c_CD_VMs[v].c_VM_Name))
                                 {
                                     // Found this guy, so count this processor.
