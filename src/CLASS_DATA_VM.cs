@@ -291,8 +291,8 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererPartitionA[" + c_VM_Name + "]: " + caughtexcept.Message);
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringSvr);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererPartitionA[" + c_VM_Name + "]: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringSvr);
                             c_Memory.installvalid = false;
                         }
                     }
@@ -305,8 +305,8 @@ namespace HyperV_Mon
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererPartition[" + c_Dns_Name + "]: " + caughtexcept.Message);
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringSvr);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererPartition[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringSvr);
                 c_Memory.installvalid = false;
             }
         }
@@ -388,7 +388,7 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererDM[" + c_VM_Name + "]: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererDM[" + c_VM_Name + "]: " + caughtexcept.Message);
                             C_DynMemory.bIsResultValid = false;
                         }
                     }
@@ -401,8 +401,8 @@ namespace HyperV_Mon
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererDM[" + c_Dns_Name + "]: " + caughtexcept.Message);
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringSvr);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererDM[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringSvr);
                 C_DynMemory.bIsResultValid = false;
             }
         }
@@ -497,7 +497,7 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererIDEa[" + c_VM_Name + "]: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererIDEa[" + c_VM_Name + "]: " + caughtexcept.Message);
                             C_IdeController.bIsResultValid = false;
                         }
                     }
@@ -506,8 +506,8 @@ namespace HyperV_Mon
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererIDE[" + c_VM_Name + "]: " + caughtexcept.Message);
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringSvr);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererIDE[" + c_VM_Name + "]: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringSvr);
                 C_IdeController.bIsResultValid = false;
             }
         }
@@ -689,8 +689,8 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererCSV2a[" + c_VM_Name + "]: " + caughtexcept.Message);
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringVirt);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererCSV2a[" + c_VM_Name + "]: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringVirt);
                             C_VirtInfo.OnTimeInMilliseconds = 0;
                             C_VirtInfo.InstanceName = "";
                         }
@@ -700,8 +700,8 @@ namespace HyperV_Mon
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererCSV2[" + c_VM_Name + "]: " + caughtexcept.Message);
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringVirt);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererCSV2[" + c_VM_Name + "]: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringVirt);
                 C_VirtInfo.OnTimeInMilliseconds = 0;
                 C_VirtInfo.InstanceName = "";
             }
@@ -727,8 +727,8 @@ namespace HyperV_Mon
                             }
                             catch (Exception caughtexcept)
                             {
-                                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererCSV1a[" + c_VM_Name + "]: " + caughtexcept.Message);
-                                Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringVirt);
+                                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererCSV1a[" + c_VM_Name + "]: " + caughtexcept.Message);
+                                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringVirt);
                                 C_VirtInfo.OnTimeInMilliseconds = 0;
                                 C_VirtInfo.InstanceName = "";
                             }
@@ -738,8 +738,8 @@ namespace HyperV_Mon
                 }
                 catch (Exception caughtexcept)
                 {
-                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererCSV1[" + c_VM_Name + "]: " + caughtexcept.Message);
-                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringVirt);
+                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererCSV1[" + c_VM_Name + "]: " + caughtexcept.Message);
+                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringVirt);
                     C_VirtInfo.OnTimeInMilliseconds = 0;
                     C_VirtInfo.InstanceName = "";
                 }
@@ -780,9 +780,9 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererMSDV2a[" + c_VM_Name + "]: " + caughtexcept.Message);
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringVirt);
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Query was: " + Query1);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererMSDV2a[" + c_VM_Name + "]: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringVirt);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Query was: " + Query1);
                             C_VirtInfo.Reservation = 0;
                             C_VirtInfo.Limit = 0;
                             C_VirtInfo.DynamicMemoryEnabled = false;
@@ -818,9 +818,9 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererMSDV1a[" + c_VM_Name + "]: " + caughtexcept.Message);
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringVirt);
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Query was: " + Query1);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererMSDV1a[" + c_VM_Name + "]: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringVirt);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Query was: " + Query1);
                             C_VirtInfo.Reservation = 0;
                             C_VirtInfo.Limit = 0;
                             C_VirtInfo.DynamicMemoryEnabled = false;
@@ -831,9 +831,9 @@ namespace HyperV_Mon
                 }
                 catch (Exception caughtexcept)
                 {
-                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGathererMSDV1[" + c_VM_Name + "]: " + caughtexcept.Message);
-                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectStringVirt);
-                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Query was: " + Query1);
+                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGathererMSDV1[" + c_VM_Name + "]: " + caughtexcept.Message);
+                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectStringVirt);
+                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Query was: " + Query1);
                     C_VirtInfo.Reservation = 0;
                     C_VirtInfo.Limit = 0;
                     C_VirtInfo.DynamicMemoryEnabled = false;
@@ -861,7 +861,7 @@ namespace HyperV_Mon
                     }
                     catch (Exception caughtexcept)
                     {
-                        Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: TT GetMsvm_ComputerSystem2: " + caughtexcept.Message);
+                        Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: TT GetMsvm_ComputerSystem2: " + caughtexcept.Message);
                     }
                 }
             }
@@ -1076,14 +1076,14 @@ namespace HyperV_Mon
                     }
                     catch (Exception caughtexcept)
                     {
-                        Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "ParseErr: Get_KVM_Data_When_Running[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                        Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "ParseErr: Get_KVM_Data_When_Running[" + c_Dns_Name + "]: " + caughtexcept.Message);
                     }
                 }
                 Searcher.Dispose();
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_KVM_Data_When_Running[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_KVM_Data_When_Running[" + c_Dns_Name + "]: " + caughtexcept.Message);
             }
         }
 
@@ -1130,12 +1130,12 @@ namespace HyperV_Mon
                                 // "suppressed" line, and later failures write nothing.
                                 if (bc < NoBad)
                                 {
-                                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer_1a[" + c_Dns_Name + "]: " + caughtexcept.Message);
-                                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectString2VM);
+                                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer_1a[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectString2VM);
                                 }
                                 else if (bc == NoBad)
                                 {
-                                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer_1a[" + c_Dns_Name + "]: Duplicate messages suppressed.");
+                                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer_1a[" + c_Dns_Name + "]: Duplicate messages suppressed.");
                                 }
                                 // Each failing step adds one, so one poll with several failures
                                 // can use up several of the NoBad messages.
@@ -1159,11 +1159,11 @@ namespace HyperV_Mon
                             {
                                 if (bc < NoBad)
                                 {
-                                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer_3b[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer_3b[" + c_Dns_Name + "]: " + caughtexcept.Message);
                                 }
                                 else if (bc == NoBad)
                                 {
-                                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer_3b[" + c_Dns_Name + "]:  Duplicate messages suppressed.");
+                                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer_3b[" + c_Dns_Name + "]:  Duplicate messages suppressed.");
                                 }
                                 bc = bc + 1;
                                 c_Memory.datavalid = false;
@@ -1173,11 +1173,11 @@ namespace HyperV_Mon
                         {
                             if (bc < NoBad)
                             {
-                                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer3a[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer3a[" + c_Dns_Name + "]: " + caughtexcept.Message);
                             }
                             else if (bc == NoBad)
                             {
-                                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer3a[" + c_Dns_Name + "]:  Duplicate messages suppressed.");
+                                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer3a[" + c_Dns_Name + "]:  Duplicate messages suppressed.");
                             }
                             bc = bc + 1;
                             c_Memory.datavalid = false;
@@ -1194,11 +1194,11 @@ namespace HyperV_Mon
             {
                 if (bc < NoBad)
                 {
-                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer3[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer3[" + c_Dns_Name + "]: " + caughtexcept.Message);
                 }
                 else if (bc == NoBad)
                 {
-                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer3[" + c_Dns_Name + "]: Duplicate messages suppressed.");
+                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer3[" + c_Dns_Name + "]: Duplicate messages suppressed.");
                 }
                 bc = bc + 1;
                 c_Memory.datavalid = false;
@@ -1232,8 +1232,8 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer_Phy[" + c_Dns_Name + "]: " + caughtexcept.Message);
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectString2VM);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer_Phy[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectString2VM);
                             gotmem = false;
                         }
                     }
@@ -1247,8 +1247,8 @@ namespace HyperV_Mon
             catch (Exception caughtexcept)
             {
                 gotmem = false;
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: GetVM_BgGatherer_Phy[" + c_Dns_Name + "]: " + caughtexcept.Message);
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___5, "     Connect was: " + ConnectString2VM);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: GetVM_BgGatherer_Phy[" + c_Dns_Name + "]: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Detail, "     Connect was: " + ConnectString2VM);
             }
             return gotmem;
         }
@@ -1282,7 +1282,7 @@ namespace HyperV_Mon
                             }
                             catch (Exception caughtexcept)
                             {
-                                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_SystemIO4 " + c_Dns_Name + ": " + caughtexcept.Message);
+                                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_SystemIO4 " + c_Dns_Name + ": " + caughtexcept.Message);
                             }
                             try
                             {
@@ -1290,12 +1290,12 @@ namespace HyperV_Mon
                             }
                             catch (Exception caughtexcept)
                             {
-                                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_SystemIO3 " + c_Dns_Name + ": " + caughtexcept.Message);
+                                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_SystemIO3 " + c_Dns_Name + ": " + caughtexcept.Message);
                             }
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_SystemIO2 " + c_Dns_Name + ": " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_SystemIO2 " + c_Dns_Name + ": " + caughtexcept.Message);
                         }
 
                     }
@@ -1312,7 +1312,7 @@ namespace HyperV_Mon
                 }
                 catch (Exception caughtexcept)
                 {
-                    Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_SystemIO1 " + c_Dns_Name + ":" + caughtexcept.Message);
+                    Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_SystemIO1 " + c_Dns_Name + ":" + caughtexcept.Message);
                 }
         }
 
@@ -1345,7 +1345,7 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_TCPIP4: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_TCPIP4: " + caughtexcept.Message);
                         }
                         try
                         {
@@ -1353,12 +1353,12 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_TCPIP3: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_TCPIP3: " + caughtexcept.Message);
                         }
                     }
                     catch (Exception caughtexcept)
                     {
-                        Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_TCPIP2: " + caughtexcept.Message);
+                        Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_TCPIP2: " + caughtexcept.Message);
                     }
 
                 }
@@ -1372,7 +1372,7 @@ namespace HyperV_Mon
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_TCPIP1: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_TCPIP1: " + caughtexcept.Message);
             }
         }
 
@@ -1421,7 +1421,7 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_TestMetrics4[" + c_VM_Name + "]: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_TestMetrics4[" + c_VM_Name + "]: " + caughtexcept.Message);
                         }
 
                         // Following code gets the metrics for disk I/O and disk IOPS
@@ -1500,19 +1500,19 @@ namespace HyperV_Mon
                         }
                         catch (Exception caughtexcept)
                         {
-                            Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_TestMetrics3[" + c_VM_Name + "]: " + caughtexcept.Message);
+                            Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_TestMetrics3[" + c_VM_Name + "]: " + caughtexcept.Message);
                         }
                     }
                     catch (Exception caughtexcept)
                     {
-                        Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_TestMetrics2[" + c_VM_Name + "]: " + caughtexcept.Message);
+                        Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_TestMetrics2[" + c_VM_Name + "]: " + caughtexcept.Message);
                     }
                 }
                 searcher.Dispose();
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_TestMetrics1[" + c_VM_Name + "]: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_TestMetrics1[" + c_VM_Name + "]: " + caughtexcept.Message);
             }
         }
 
@@ -1634,14 +1634,14 @@ namespace HyperV_Mon
                     }
                     catch (Exception caughtexcept)
                     {
-                        Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_Related_VirtualSystemSettingData2: " + caughtexcept.Message);
+                        Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_Related_VirtualSystemSettingData2: " + caughtexcept.Message);
                     }
                 }
                 colObj4.Dispose();
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_Related_VirtualSystemSettingData1: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_Related_VirtualSystemSettingData1: " + caughtexcept.Message);
             }
             return;
         }
@@ -1720,14 +1720,14 @@ namespace HyperV_Mon
                     }
                     catch (Exception caughtexcept)
                     {
-                        Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_Related_SyntheticEthernetPortSettingData2: " + caughtexcept.Message);
+                        Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_Related_SyntheticEthernetPortSettingData2: " + caughtexcept.Message);
                     }
                 }
                 vdevicecol.Dispose();
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_Related_SyntheticEthernetPortSettingData1: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_Related_SyntheticEthernetPortSettingData1: " + caughtexcept.Message);
             }
             return (pDGNACs);
         }
@@ -1904,14 +1904,14 @@ namespace HyperV_Mon
                     }
                     catch (Exception caughtexcept)
                     {
-                        Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get NsvpNicStats: " + caughtexcept.Message);
+                        Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get NsvpNicStats: " + caughtexcept.Message);
                     }
                 }
                 viechildrencol.Dispose();
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Get_Related_GuestNetworkAdapterConfiguration1: " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Get_Related_GuestNetworkAdapterConfiguration1: " + caughtexcept.Message);
             }
             return (pDGNACs);
         }
@@ -1956,7 +1956,7 @@ namespace HyperV_Mon
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: ChangeState Request. " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: ChangeState Request. " + caughtexcept.Message);
             }
             return (Method_Pass);
         }
@@ -1998,7 +1998,7 @@ namespace HyperV_Mon
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Shutdown Request. " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Shutdown Request. " + caughtexcept.Message);
             }
             return (Method_Pass);
         }
@@ -2054,7 +2054,7 @@ namespace HyperV_Mon
             }
             catch (Exception caughtexcept)
             {
-                Window1.DbgLog.WrtMsg(Class_Debug.c_D___1, "Err: Snapshot Request. " + caughtexcept.Message);
+                Window1.DbgLog.WrtMsg(Class_Debug.c_Debug_Error, "Err: Snapshot Request. " + caughtexcept.Message);
             }
             return (Method_Pass);
         }
