@@ -31,7 +31,7 @@ namespace HyperV_Mon
          EnScrollCheck.IsChecked = EnableScrolling;
       }
 
-      private void ___Button___Apply__Click(object sender, RoutedEventArgs e)
+      private void Button_Apply_Click(object sender, RoutedEventArgs e)
       {
          c_FinalHostname = TB_RPN.Text;
 
@@ -53,7 +53,7 @@ namespace HyperV_Mon
          this.DialogResult = true;
       }
 
-      private void ___Button___Cancel__Click(object sender, RoutedEventArgs e)
+      private void Button_Cancel_Click(object sender, RoutedEventArgs e)
       {
          this.DialogResult = false;
       }
