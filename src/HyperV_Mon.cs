@@ -157,29 +157,29 @@ namespace HyperV_Mon
                 {
                     try
                     {
-                        string item0 = share.GetPropertyValue("Name").ToString();
+                        string MonInstance = share.GetPropertyValue("Name").ToString();
 
-                        UInt64 item1 = 0;
-                        UInt64 item2 = 0;
-                        UInt64 item3 = 0;
-                        UInt64 item4 = 0;
-                        UInt64 item5 = 0;
+                        UInt64 CPU_Guest = 0;
+                        UInt64 CPU_Hypervisor = 0;
+                        UInt64 CPU_TotalUsed = 0;
+                        UInt64 Timestamp_PerfTime = 0;
+                        UInt64 Frequency_PerfTime = 0;
 
                         // A missing or unconvertible property leaves the value at 0 without
                         // logging anything.
-                        try { item1 = Convert.ToUInt64(share.GetPropertyValue("PercentGuestRunTime")); }
+                        try { CPU_Guest = Convert.ToUInt64(share.GetPropertyValue("PercentGuestRunTime")); }
                         catch { }
 
-                        try { item2 = Convert.ToUInt64(share.GetPropertyValue("PercentHyperVisorRunTime")); }
+                        try { CPU_Hypervisor = Convert.ToUInt64(share.GetPropertyValue("PercentHyperVisorRunTime")); }
                         catch { }
 
-                        try { item3 = Convert.ToUInt64(share.GetPropertyValue("PercentTotalRunTime")); }
+                        try { CPU_TotalUsed = Convert.ToUInt64(share.GetPropertyValue("PercentTotalRunTime")); }
                         catch { }
 
-                        try { item4 = Convert.ToUInt64(share.GetPropertyValue("Timestamp_PerfTime")); }
+                        try { Timestamp_PerfTime = Convert.ToUInt64(share.GetPropertyValue("Timestamp_PerfTime")); }
                         catch { }
 
-                        try { item5 = Convert.ToUInt64(share.GetPropertyValue("Frequency_PerfTime")); }
+                        try { Frequency_PerfTime = Convert.ToUInt64(share.GetPropertyValue("Frequency_PerfTime")); }
                         catch { }
 
 
@@ -191,31 +191,31 @@ namespace HyperV_Mon
 
                         // The _Total row updates the aggregate record and does not advance
                         // numitems.
-                        if (item0.Equals("_Total"))
+                        if (MonInstance.Equals("_Total"))
                         {
                             // The subtraction is unsigned. If a counter falls below the stored
                             // previous value, the difference wraps to a very large number instead
                             // of going negative.
-                            diffCpu_Guest = item1 - C_CpuInfo_TotalRVP.Prev_Cpu_Guest;
-                            diffCpu_Hypervisor = item2 - C_CpuInfo_TotalRVP.Prev_Cpu_Hypervisor;
-                            diffCpu_TotalUsed = item3 - C_CpuInfo_TotalRVP.Prev_Cpu_TotalUsed;
-                            diffTimestamp_PerfTime = item4 - C_CpuInfo_TotalRVP.Prev_Timestamp_PerfTime;
+                            diffCpu_Guest = CPU_Guest - C_CpuInfo_TotalRVP.Prev_Cpu_Guest;
+                            diffCpu_Hypervisor = CPU_Hypervisor - C_CpuInfo_TotalRVP.Prev_Cpu_Hypervisor;
+                            diffCpu_TotalUsed = CPU_TotalUsed - C_CpuInfo_TotalRVP.Prev_Cpu_TotalUsed;
+                            diffTimestamp_PerfTime = Timestamp_PerfTime - C_CpuInfo_TotalRVP.Prev_Timestamp_PerfTime;
 
                             // A zero timestamp difference, such as a repeated sample, skips the
                             // update, so the last percentages are kept and no division by zero
                             // occurs.
                             if (diffTimestamp_PerfTime > 0)
                             {
-                                C_CpuInfo_TotalRVP.Cpu_Pct_Guest = (1.0 * item5 * diffCpu_Guest) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
-                                C_CpuInfo_TotalRVP.Cpu_Pct_Hypervisor = (1.0 * item5 * diffCpu_Hypervisor) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
-                                C_CpuInfo_TotalRVP.Cpu_Pct_TotalUsed = (1.0 * item5 * diffCpu_TotalUsed) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
+                                C_CpuInfo_TotalRVP.Cpu_Pct_Guest = (1.0 * Frequency_PerfTime * diffCpu_Guest) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
+                                C_CpuInfo_TotalRVP.Cpu_Pct_Hypervisor = (1.0 * Frequency_PerfTime * diffCpu_Hypervisor) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
+                                C_CpuInfo_TotalRVP.Cpu_Pct_TotalUsed = (1.0 * Frequency_PerfTime * diffCpu_TotalUsed) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
                             }
 
-                            C_CpuInfo_TotalRVP.Prev_Cpu_Guest = item1;
-                            C_CpuInfo_TotalRVP.Prev_Cpu_Hypervisor = item2;
-                            C_CpuInfo_TotalRVP.Prev_Cpu_TotalUsed = item3;
-                            C_CpuInfo_TotalRVP.Prev_Timestamp_PerfTime = item4;
-                            C_CpuInfo_TotalRVP.Prev_Frequency_PerfTime = item5;
+                            C_CpuInfo_TotalRVP.Prev_Cpu_Guest = CPU_Guest;
+                            C_CpuInfo_TotalRVP.Prev_Cpu_Hypervisor = CPU_Hypervisor;
+                            C_CpuInfo_TotalRVP.Prev_Cpu_TotalUsed = CPU_TotalUsed;
+                            C_CpuInfo_TotalRVP.Prev_Timestamp_PerfTime = Timestamp_PerfTime;
+                            C_CpuInfo_TotalRVP.Prev_Frequency_PerfTime = Frequency_PerfTime;
                         }
                         else
                         {
@@ -224,23 +224,23 @@ namespace HyperV_Mon
                             // here and the row is skipped.
                             try
                             {
-                                diffCpu_Guest = item1 - c_CpuInfo_RVPs[numitems].Prev_Cpu_Guest;
-                                diffCpu_Hypervisor = item2 - c_CpuInfo_RVPs[numitems].Prev_Cpu_Hypervisor;
-                                diffCpu_TotalUsed = item3 - c_CpuInfo_RVPs[numitems].Prev_Cpu_TotalUsed;
-                                diffTimestamp_PerfTime = item4 - c_CpuInfo_RVPs[numitems].Prev_Timestamp_PerfTime;
+                                diffCpu_Guest = CPU_Guest - c_CpuInfo_RVPs[numitems].Prev_Cpu_Guest;
+                                diffCpu_Hypervisor = CPU_Hypervisor - c_CpuInfo_RVPs[numitems].Prev_Cpu_Hypervisor;
+                                diffCpu_TotalUsed = CPU_TotalUsed - c_CpuInfo_RVPs[numitems].Prev_Cpu_TotalUsed;
+                                diffTimestamp_PerfTime = Timestamp_PerfTime - c_CpuInfo_RVPs[numitems].Prev_Timestamp_PerfTime;
 
                                 if (diffTimestamp_PerfTime > 0)
                                 {
-                                    c_CpuInfo_RVPs[numitems].Cpu_Pct_Guest = (1.0 * item5 * diffCpu_Guest) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
-                                    c_CpuInfo_RVPs[numitems].Cpu_Pct_Hypervisor = (1.0 * item5 * diffCpu_Hypervisor) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
-                                    c_CpuInfo_RVPs[numitems].Cpu_Pct_TotalUsed = (1.0 * item5 * diffCpu_TotalUsed) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
+                                    c_CpuInfo_RVPs[numitems].Cpu_Pct_Guest = (1.0 * Frequency_PerfTime * diffCpu_Guest) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
+                                    c_CpuInfo_RVPs[numitems].Cpu_Pct_Hypervisor = (1.0 * Frequency_PerfTime * diffCpu_Hypervisor) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
+                                    c_CpuInfo_RVPs[numitems].Cpu_Pct_TotalUsed = (1.0 * Frequency_PerfTime * diffCpu_TotalUsed) / (diffTimestamp_PerfTime * UsedUnitsPerSec);
                                 }
 
-                                c_CpuInfo_RVPs[numitems].Prev_Cpu_Guest = item1;
-                                c_CpuInfo_RVPs[numitems].Prev_Cpu_Hypervisor = item2;
-                                c_CpuInfo_RVPs[numitems].Prev_Cpu_TotalUsed = item3;
-                                c_CpuInfo_RVPs[numitems].Prev_Timestamp_PerfTime = item4;
-                                c_CpuInfo_RVPs[numitems].Prev_Frequency_PerfTime = item5;
+                                c_CpuInfo_RVPs[numitems].Prev_Cpu_Guest = CPU_Guest;
+                                c_CpuInfo_RVPs[numitems].Prev_Cpu_Hypervisor = CPU_Hypervisor;
+                                c_CpuInfo_RVPs[numitems].Prev_Cpu_TotalUsed = CPU_TotalUsed;
+                                c_CpuInfo_RVPs[numitems].Prev_Timestamp_PerfTime = Timestamp_PerfTime;
+                                c_CpuInfo_RVPs[numitems].Prev_Frequency_PerfTime = Frequency_PerfTime;
                             }
                             catch (Exception e)
                             {
