@@ -749,7 +749,7 @@ namespace HyperV_Mon
         // Get memory settings querying Msvm_MemorySettingData based on the InstanceName
         public void Get_HV_MemSetting(string ConnectStringVirtV2, string ConnectStringVirt)
         {
-            bool LinkBroken = false;
+            bool V2Matched = false;
 
             // Try V2 connection first
             if (C_VirtInfo.InstanceName.Length != 0)
@@ -773,9 +773,8 @@ namespace HyperV_Mon
                                 C_VirtInfo.Limit = Convert.ToUInt64(wmi_HD.GetPropertyValue("Limit"));
                                 C_VirtInfo.DynamicMemoryEnabled = Convert.ToBoolean(wmi_HD.GetPropertyValue("DynamicMemoryEnabled"));
                                 C_VirtInfo.Weight = Convert.ToUInt64(wmi_HD.GetPropertyValue("Weight"));
-                                // The name only means a V2 row matched. A match stops the V1 query
-                                // from running below.
-                                LinkBroken = true;
+                                // A match stops the V1 query from running below.
+                                V2Matched = true;
                             }
                         }
                         catch (Exception caughtexcept)
@@ -797,7 +796,7 @@ namespace HyperV_Mon
             }
 
             // If that didn't work, try the V1 connection 
-            if (LinkBroken == false && C_VirtInfo.InstanceName.Length != 0)
+            if (V2Matched == false && C_VirtInfo.InstanceName.Length != 0)
             {
                 string Query1 = "SELECT * FROM Msvm_MemorySettingData";
                 try
@@ -917,10 +916,10 @@ namespace HyperV_Mon
                                         // Read all the properties, since we are after 8 different values
                                         XmlReader propr = xmlr.ReadSubtree();   // Should indicate Element node upon entry, with ReadState.Interactive
                                         // entryc counts PROPERTY elements within one INSTANCE, and
-                                        // property and value start empty again for each instance.
+                                        // itemData and itemName start empty again for each instance.
                                         int entryc = 0;                 // PROPERTY entry count
-                                        string property = "";           // One of a set of properties
-                                        string value = "";              // Its value
+                                        string itemData = "";           // The item's data
+                                        string itemName = "";           // The item's name, one of a set
                                         while (propr.Read())
                                         {
                                             ntype = propr.NodeType;
@@ -932,9 +931,9 @@ namespace HyperV_Mon
                                                     case "PROPERTY":
                                                         // The PROPERTY elements of an INSTANCE are counted
                                                         // in document order. The one at index 1 is read into
-                                                        // "property" and the one at index 5 into "value", so
+                                                        // "itemData" and the one at index 5 into "itemName", so
                                                         // the parse depends on this fixed layout.
-                                                        if (entryc == 1)    // Property Name, index is 1 (0 checks that it should indicate an element, see schema)
+                                                        if (entryc == 1)    // Data, index is 1 (0 checks that it should indicate an element, see schema)
                                                         {
                                                             XmlReader subtreer = propr.ReadSubtree();
                                                             if (subtreer != null)
@@ -946,17 +945,16 @@ namespace HyperV_Mon
                                                                     {
                                                                         if (subtreer.Name.ToUpper().Equals("VALUE"))
                                                                         {
-                                                                            property = subtreer.ReadInnerXml();
+                                                                            itemData = subtreer.ReadInnerXml();
                                                                         }
                                                                     }
                                                                 }
                                                             }
                                                         }
                                                         // The index 5 PROPERTY holds the item's name, so the
-                                                        // switch below runs on "value" and stores "property"
-                                                        // as the data. The swap is deliberate: the names
-                                                        // follow the element order, not their meaning.
-                                                        if ((entryc == 5) && (property.Length > 0))    // Property Value
+                                                        // switch below runs on "itemName" and stores "itemData"
+                                                        // as the data.
+                                                        if ((entryc == 5) && (itemData.Length > 0))    // Name
                                                         {
                                                             XmlReader subtreer = propr.ReadSubtree();
                                                             if (subtreer != null)
@@ -968,62 +966,62 @@ namespace HyperV_Mon
                                                                     {
                                                                         if (subtreer.Name.ToUpper().Equals("VALUE"))
                                                                         {
-                                                                            value = subtreer.ReadInnerXml();
+                                                                            itemName = subtreer.ReadInnerXml();
                                                                         }
                                                                     }
                                                                 }
                                                                 // Matching ignores case because the name is
                                                                 // upper-cased first. Names that are not listed are
                                                                 // logged and dropped.
-                                                                switch (value.ToUpper())
+                                                                switch (itemName.ToUpper())
                                                                 {
                                                                     case "CSDVERSION":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.CSDVersion = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.CSDVersion = itemData;
                                                                         break;
                                                                     case "FULLYQUALIFIEDDOMAINNAME":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.FullyQualifiedDomainName = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.FullyQualifiedDomainName = itemData;
                                                                         break;
                                                                     case "INTEGRATIONSERVICESVERSION":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.IntegrationServicesVersion = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.IntegrationServicesVersion = itemData;
                                                                         break;
                                                                     case "NETWORKADDRESSIPV4":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.NetworkAddressIPv4 = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.NetworkAddressIPv4 = itemData;
                                                                         break;
                                                                     case "NETWORKADDRESSIPV6":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.NetworkAddressIPv6 = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.NetworkAddressIPv6 = itemData;
                                                                         break;
                                                                     case "OSBUILDNUMBER":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OsBuildNumber = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OsBuildNumber = itemData;
                                                                         break;
                                                                     case "OSEDITIONID":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSEditionId = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSEditionId = itemData;
                                                                         break;
                                                                     case "OSMAJORVERSION":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSMajorVersion = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSMajorVersion = itemData;
                                                                         break;
                                                                     case "OSMINORVERSION":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSMinorVersion = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSMinorVersion = itemData;
                                                                         break;
                                                                     case "OSNAME":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSName = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSName = itemData;
                                                                         break;
                                                                     case "OSPLATFORMID":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSPlatformId = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSPlatformId = itemData;
                                                                         break;
                                                                     case "OSSIGNATURE":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSSignature = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSSignature = itemData;
                                                                         break;
                                                                     case "OSVENDOR":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSVendor = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSVendor = itemData;
                                                                         break;
                                                                     case "OSVERSION":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSVersion = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.OSVersion = itemData;
                                                                         break;
                                                                     case "PROCESSORARCHITECTURE":
                                                                         // The codes 0 and 9 are turned into names. Any other
                                                                         // code is kept as its raw text, so the field is
                                                                         // never left empty once this item is seen.
-                                                                        switch (property)
+                                                                        switch (itemData)
                                                                         {
                                                                             // This is a guess that the codes are same as for Guest OS information
                                                                             case "0":
@@ -1033,30 +1031,30 @@ namespace HyperV_Mon
                                                                                 C_Class_KvpGuestIntrinsicExchangeItems.ProcessorArchitecture = "x64";
                                                                                 break;
                                                                             default: // unknown
-                                                                                C_Class_KvpGuestIntrinsicExchangeItems.ProcessorArchitecture = property;
+                                                                                C_Class_KvpGuestIntrinsicExchangeItems.ProcessorArchitecture = itemData;
                                                                                 break;
                                                                         }
                                                                         break;
                                                                     case "PRODUCTTYPE":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.ProductType = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.ProductType = itemData;
                                                                         break;
                                                                     case "RDPADDRESSIPV4":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.RdpAddressIPv4 = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.RdpAddressIPv4 = itemData;
                                                                         break;
                                                                     case "RDPADDRESSIPV6":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.RdpAddressIpV6 = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.RdpAddressIpV6 = itemData;
                                                                         break;
                                                                     case "SERVICEPACKMAJOR":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.ServicePackMajor = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.ServicePackMajor = itemData;
                                                                         break;
                                                                     case "SERVICEPACKMINOR":
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.ServicePackMinor = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.ServicePackMinor = itemData;
                                                                         break;
                                                                     case "SUITEMASK":   // "suitemask" is another product type ID, 0x8730 is Workstation
-                                                                        C_Class_KvpGuestIntrinsicExchangeItems.SuiteMask = property;
+                                                                        C_Class_KvpGuestIntrinsicExchangeItems.SuiteMask = itemData;
                                                                         break;
                                                                     default:
-                                                                        Window1.DbgLog.WrtMsg(2, "Is unknown=" + value.ToUpper());
+                                                                        Window1.DbgLog.WrtMsg(2, "Is unknown=" + itemName.ToUpper());
                                                                         break;
                                                                 }
                                                             }
