@@ -256,7 +256,7 @@ namespace HyperV_Mon {
         public void SetPcts(Class_Data_CPUINFO info) {
             Class_Remember_CPU tempRem_CPU = new Class_Remember_CPU(info.Cpu_Pct_Guest, info.Cpu_Pct_Hypervisor, 0);
             Class_Remember_CNum tempRem_Cnum = new Class_Remember_CNum(info.Pct_C1Time, info.Pct_C2Time, info.Pct_C3Time, info.Pct_C1TimeVsTotal, info.Pct_C2TimeVsTotal, info.Pct_C3TimeVsTotal);
-            double asta, step, y, modifyNumber;
+            double drawWidth, step, y;
             try {
                 double accum = tempRem_CPU.c_Guest + tempRem_CPU.c_HV;
                 foreach (Class_Remember_CPU curRCPU in List_Remember_CPU)
@@ -274,12 +274,11 @@ namespace HyperV_Mon {
                 if (List_Remember_CNum.Count > PolyPoints) // enough to fill display
                     List_Remember_CNum.RemoveAt(0);
             } catch { }
-            // asta is the drawable width inside the left and right edges: 100 - 2 * 1 = 98.
-            asta = Width - EdgeWidth * 2;
-            step = asta / PolyPoints;
+            // drawWidth is the drawable width inside the left and right edges: 100 - 2 * 1 = 98.
+            drawWidth = Width - EdgeWidth * 2;
+            step = drawWidth / PolyPoints;
             // y is the drawable height above the bottom edge line: 100 - 1 = 99.
             y = Height - EdgeWidth; // height of canvas
-            modifyNumber = 0;
             // do polygons for the 2 graphs on the top, PctGuest and PctHV
             // ========
             try {
@@ -301,16 +300,16 @@ namespace HyperV_Mon {
                     // at 0, so negative Y rises from the bottom edge. The base corners sit 0.001
                     // above the data baseline so the outline does not fold onto itself when every
                     // sample is zero.
-                    var newRightPt = new Point(asta, -modifyNumber + 0.001);
+                    var newRightPt = new Point(drawWidth, 0.001);
                     newCGu.Add(newRightPt);
                     newCHV.Add(newRightPt);
-                    var newLeftPt = new Point(0, -modifyNumber + 0.001);
+                    var newLeftPt = new Point(0, 0.001);
                     newCGu.Add(newLeftPt);
                     newCHV.Add(newLeftPt);
                     for (int i = 0; i < PolyPoints - 1; i++) {
-                        var adj_ha = new Point(i * step, -modifyNumber);
+                        var adj_ha = new Point(i * step, 0);
                         newCGu.Add(adj_ha);
-                        var adj_ho = new Point(i * step, -modifyNumber);
+                        var adj_ho = new Point(i * step, 0);
                         newCHV.Add(adj_ho);
                     }
                     MyPolyPctGuest.Points = newCGu;
@@ -318,17 +317,17 @@ namespace HyperV_Mon {
                     MyPolyAvg.Points = newCAV;
                 }
                 if (MyPolyPctGuest.Points.Count >= PolyPoints + 2) {
-                    // Shifting every data point left by one step and appending one at x = asta
-                    // keeps the newest sample at the right edge; with asta = 98 and PolyPoints =
+                    // Shifting every data point left by one step and appending one at x = drawWidth
+                    // keeps the newest sample at the right edge; with drawWidth = 98 and PolyPoints =
                     // 120 each step is about 0.817 units.
                     MyPolyPctGuest.Points.RemoveAt(2); // point #2 is the oldest data point, the first two are the base corners
                     MyPolyPctHv.Points.RemoveAt(2);
                     for (int j = 2; j < MyPolyPctGuest.Points.Count; j++) {
                         var adj_Element = new Point(MyPolyPctGuest.Points[j].X, MyPolyPctGuest.Points[j].Y);
-                        adj_Element.X -= asta / PolyPoints; // slide them to the left
+                        adj_Element.X -= drawWidth / PolyPoints; // slide them to the left
                         MyPolyPctGuest.Points[j] = adj_Element;
                         var adj_Element_hv = new Point(MyPolyPctHv.Points[j].X, MyPolyPctHv.Points[j].Y);
-                        adj_Element_hv.X -= asta / PolyPoints;
+                        adj_Element_hv.X -= drawWidth / PolyPoints;
                         MyPolyPctHv.Points[j] = adj_Element_hv;
                     }
                 }
@@ -340,19 +339,19 @@ namespace HyperV_Mon {
                 // slide the other points left
                 for (int k = 0; k < MyPolyAvg.Points.Count; k++) {
                     var adj_Element = new Point(MyPolyAvg.Points[k].X, MyPolyAvg.Points[k].Y);
-                    adj_Element.X -= asta / PolyPoints; // slide them to the left
+                    adj_Element.X -= drawWidth / PolyPoints; // slide them to the left
                     MyPolyAvg.Points[k] = adj_Element;
                 }
                 // Values are clamped to 0..y so that input outside 0..100%, or a guest plus
                 // hypervisor sum over 100, stays inside the canvas.
                 double n_gu_l = NormalizeDouble(p_gu_adj, 0, y);
-                var pt = new Point(asta, -modifyNumber - n_gu_l);
+                var pt = new Point(drawWidth, -n_gu_l);
                 MyPolyPctGuest.Points.Add(pt); // add right most point
                 double n_hv_l = NormalizeDouble(p_hv_adj, 0, y);
-                var pt2 = new Point(asta, -modifyNumber - n_hv_l);
+                var pt2 = new Point(drawWidth, -n_hv_l);
                 MyPolyPctHv.Points.Add(pt2); // add right most point
                 double n_av_l = NormalizeDouble(tempRem_CPU.c_CurAvg * y / 100, 0, y);
-                var pt3 = new Point(asta, -modifyNumber - n_av_l);
+                var pt3 = new Point(drawWidth, -n_av_l);
                 MyPolyAvg.Points.Add(pt3); // add right most point
                 if (ValidPoints < PolyPoints)
                     ValidPoints++;
@@ -372,32 +371,32 @@ namespace HyperV_Mon {
                 // points sit 0.001 below the top edge so the outline does not collapse onto the
                 // corners.
                 if (MyPolyPctC1.Points.Count == 0) {
-                    var newCGu = new PointCollection(PolyPoints + 3);
-                    var newCHV = new PointCollection(PolyPoints + 3);
-                    var newCAV = new PointCollection(PolyPoints + 3);
-                    var newRightPt = new Point(asta, -modifyNumber - y - 0);
-                    newCGu.Add(newRightPt);
-                    newCHV.Add(newRightPt);
-                    newCAV.Add(newRightPt);
-                    var newLeftPt = new Point(0, -modifyNumber - y - 0); // x is 0, y is baseline
-                    newCGu.Add(newLeftPt);
-                    newCHV.Add(newLeftPt);
-                    newCAV.Add(newLeftPt);
+                    var newC1 = new PointCollection(PolyPoints + 3);
+                    var newC2 = new PointCollection(PolyPoints + 3);
+                    var newC3 = new PointCollection(PolyPoints + 3);
+                    var newRightPt = new Point(drawWidth, -y);
+                    newC1.Add(newRightPt);
+                    newC2.Add(newRightPt);
+                    newC3.Add(newRightPt);
+                    var newLeftPt = new Point(0, -y); // x is 0, y is baseline
+                    newC1.Add(newLeftPt);
+                    newC2.Add(newLeftPt);
+                    newC3.Add(newLeftPt);
                     for (int i = 0; i < PolyPoints; i++) {
-                        var c1_p1 = new Point(i * step, -modifyNumber - y + 0.001);
-                        var c2_p1 = new Point(i * step, -modifyNumber - y + 0.001);
-                        var c3_p1 = new Point(i * step, -modifyNumber - y + 0.001);
-                        newCGu.Add(c1_p1);
-                        newCHV.Add(c2_p1);
-                        newCAV.Add(c3_p1);
+                        var c1_p1 = new Point(i * step, -y + 0.001);
+                        var c2_p1 = new Point(i * step, -y + 0.001);
+                        var c3_p1 = new Point(i * step, -y + 0.001);
+                        newC1.Add(c1_p1);
+                        newC2.Add(c2_p1);
+                        newC3.Add(c3_p1);
                     }
-                    var finalPointBack = new Point(asta, -modifyNumber - y - 0);
-                    newCGu.Add(finalPointBack);
-                    newCHV.Add(finalPointBack);
-                    newCAV.Add(finalPointBack);
-                    MyPolyPctC1.Points = newCGu;
-                    MyPolyPctC2.Points = newCHV;
-                    MyPolyPctC3.Points = newCAV;
+                    var finalPointBack = new Point(drawWidth, -y);
+                    newC1.Add(finalPointBack);
+                    newC2.Add(finalPointBack);
+                    newC3.Add(finalPointBack);
+                    MyPolyPctC1.Points = newC1;
+                    MyPolyPctC2.Points = newC2;
+                    MyPolyPctC3.Points = newC3;
                 }
                 // The guest and hypervisor polygons keep two base corners at indexes 0 and 1, then
                 // the data points, so the oldest sample is always at index 2 and the newest at the
@@ -407,19 +406,19 @@ namespace HyperV_Mon {
                     MyPolyPctC1.Points.RemoveAt(2);
                     MyPolyPctC2.Points.RemoveAt(2);
                     MyPolyPctC3.Points.RemoveAt(2);
-                    // The last point is the closing base point; it stays at x = asta and must not
+                    // The last point is the closing base point; it stays at x = drawWidth and must not
                     // be shifted.
                     for (int j = 2; j < MyPolyPctC1.Points.Count - 1; j++)
                     // the last point is the base point from the beginning
                     {
                         var adj_Element_C3 = new Point(MyPolyPctC3.Points[j].X, MyPolyPctC3.Points[j].Y);
-                        adj_Element_C3.X -= asta / PolyPoints; // slide them to the left
+                        adj_Element_C3.X -= drawWidth / PolyPoints; // slide them to the left
                         MyPolyPctC3.Points[j] = adj_Element_C3;
                         var adj_Element_C2 = new Point(MyPolyPctC2.Points[j].X, MyPolyPctC2.Points[j].Y);
-                        adj_Element_C2.X -= asta / PolyPoints; // slide them to the left
+                        adj_Element_C2.X -= drawWidth / PolyPoints; // slide them to the left
                         MyPolyPctC2.Points[j] = adj_Element_C2;
                         var adj_Element_C1 = new Point(MyPolyPctC1.Points[j].X, MyPolyPctC1.Points[j].Y);
-                        adj_Element_C1.X -= asta / PolyPoints; // slide them to the left
+                        adj_Element_C1.X -= drawWidth / PolyPoints; // slide them to the left
                         MyPolyPctC1.Points[j] = adj_Element_C1;
                     }
                 }
@@ -432,15 +431,15 @@ namespace HyperV_Mon {
                 double n_c1_l = NormalizeDouble(c_c1_l, 0, y);
                 // A zero share draws the point exactly at the top edge (-y), and a total of 100%
                 // reaches the bottom of the drawing area.
-                var c1_pt = new Point(asta, -modifyNumber - y + n_c1_l);
+                var c1_pt = new Point(drawWidth, -y + n_c1_l);
                 MyPolyPctC1.Points.Add(c1_pt); // add right most point
                 double n_c2_l = NormalizeDouble(c_c2_l, 0, y);
-                var c2_pt = new Point(asta, -modifyNumber - y + n_c2_l);
+                var c2_pt = new Point(drawWidth, -y + n_c2_l);
                 MyPolyPctC2.Points.Add(c2_pt); // add right most point
                 double n_c3_l = NormalizeDouble(c_c3_l, 0, y);
-                var c3_pt = new Point(asta, -modifyNumber - y + n_c3_l);
+                var c3_pt = new Point(drawWidth, -y + n_c3_l);
                 MyPolyPctC3.Points.Add(c3_pt); // add right most point
-                var x_pt = new Point(asta, -modifyNumber - y);
+                var x_pt = new Point(drawWidth, -y);
                 MyPolyPctC1.Points.Add(x_pt);
                 MyPolyPctC2.Points.Add(x_pt);
                 MyPolyPctC3.Points.Add(x_pt);
