@@ -266,10 +266,10 @@ namespace HyperV_Mon
                             // division by zero.
                             if (CPU_All_Delta != 0)
                             {
-                                C_CpuInfo_TotalLP.Cpu_Pct_Guest = (double)((Cpu_Guest_Delta * 100d) / (double)CPU_All_Delta);
-                                C_CpuInfo_TotalLP.Cpu_Pct_Hypervisor = (double)((Cpu_Hypervisor_Delta * 100d) / (double)CPU_All_Delta);
-                                C_CpuInfo_TotalLP.Cpu_Pct_TotalUsed = (double)((Cpu_TotalUsed_Delta * 100d) / (double)CPU_All_Delta);
-                                C_CpuInfo_TotalLP.Cpu_Pct_Idle = (double)((Cpu_Idle_Delta * 100d) / (double)CPU_All_Delta);
+                                C_CpuInfo_TotalLP.Cpu_Pct_Guest = Cpu_Guest_Delta * 100d / CPU_All_Delta;
+                                C_CpuInfo_TotalLP.Cpu_Pct_Hypervisor = Cpu_Hypervisor_Delta * 100d / CPU_All_Delta;
+                                C_CpuInfo_TotalLP.Cpu_Pct_TotalUsed = Cpu_TotalUsed_Delta * 100d / CPU_All_Delta;
+                                C_CpuInfo_TotalLP.Cpu_Pct_Idle = Cpu_Idle_Delta * 100d / CPU_All_Delta;
                             }
                             if (Timestamp_PerfTime_Delta != 0)
                             {
@@ -291,15 +291,15 @@ namespace HyperV_Mon
                             // Zero base delta means no measured interval, so the C-state share is
                             // reset to 0 rather than kept.
                             if (PercentC1Time_Base_Delta > 0)
-                            { C_CpuInfo_TotalLP.Pct_C1Time = (double)((PercentC1Time_Delta * 100d) / (double)PercentC1Time_Base_Delta); }
+                            { C_CpuInfo_TotalLP.Pct_C1Time = PercentC1Time_Delta * 100d / PercentC1Time_Base_Delta; }
                             else
                             { C_CpuInfo_TotalLP.Pct_C1Time = 0; }
                             if (PercentC2Time_Base_Delta > 0)
-                            { C_CpuInfo_TotalLP.Pct_C2Time = (double)((PercentC2Time_Delta * 100d) / (double)PercentC2Time_Base_Delta); }
+                            { C_CpuInfo_TotalLP.Pct_C2Time = PercentC2Time_Delta * 100d / PercentC2Time_Base_Delta; }
                             else
                             { C_CpuInfo_TotalLP.Pct_C2Time = 0; }
                             if (PercentC3Time_Base_Delta > 0)
-                            { C_CpuInfo_TotalLP.Pct_C3Time = (double)((PercentC3Time_Delta * 100d) / (double)PercentC3Time_Base_Delta); }
+                            { C_CpuInfo_TotalLP.Pct_C3Time = PercentC3Time_Delta * 100d / PercentC3Time_Base_Delta; }
                             else
                             { C_CpuInfo_TotalLP.Pct_C3Time = 0; }
 
@@ -368,10 +368,10 @@ namespace HyperV_Mon
 
                                 if (CPU_All_Delta != 0)
                                 {
-                                    c_CpuInfo_LPs[CpuIndex].Cpu_Pct_Guest = (double)((Cpu_Guest_Delta * 100d) / (double)CPU_All_Delta);
-                                    c_CpuInfo_LPs[CpuIndex].Cpu_Pct_Hypervisor = (double)((Cpu_Hypervisor_Delta * 100d) / (double)CPU_All_Delta);
-                                    c_CpuInfo_LPs[CpuIndex].Cpu_Pct_TotalUsed = (double)((Cpu_TotalUsed_Delta * 100d) / (double)CPU_All_Delta);
-                                    c_CpuInfo_LPs[CpuIndex].Cpu_Pct_Idle = (double)((Cpu_Idle_Delta * 100d) / (double)CPU_All_Delta);
+                                    c_CpuInfo_LPs[CpuIndex].Cpu_Pct_Guest = Cpu_Guest_Delta * 100d / CPU_All_Delta;
+                                    c_CpuInfo_LPs[CpuIndex].Cpu_Pct_Hypervisor = Cpu_Hypervisor_Delta * 100d / CPU_All_Delta;
+                                    c_CpuInfo_LPs[CpuIndex].Cpu_Pct_TotalUsed = Cpu_TotalUsed_Delta * 100d / CPU_All_Delta;
+                                    c_CpuInfo_LPs[CpuIndex].Cpu_Pct_Idle = Cpu_Idle_Delta * 100d / CPU_All_Delta;
                                 }
                                 if (Timestamp_PerfTime_Delta != 0)
                                 {
@@ -387,15 +387,15 @@ namespace HyperV_Mon
                                     c_CpuInfo_LPs[CpuIndex].TotalInterruptsPersec = (ulong)(1.0 * TotalInterruptsPersec_Delta * Frequency_PerfTime / Timestamp_PerfTime_Delta);
                                 }
                                 if (PercentC1Time_Base_Delta > 0)
-                                { c_CpuInfo_LPs[CpuIndex].Pct_C1Time = (double)((PercentC1Time_Delta * 100d) / (double)PercentC1Time_Base_Delta); }
+                                { c_CpuInfo_LPs[CpuIndex].Pct_C1Time = PercentC1Time_Delta * 100d / PercentC1Time_Base_Delta; }
                                 else
                                 { c_CpuInfo_LPs[CpuIndex].Pct_C1Time = 0; }
                                 if (PercentC2Time_Base_Delta > 0)
-                                { c_CpuInfo_LPs[CpuIndex].Pct_C2Time = (double)((PercentC2Time_Delta * 100d) / (double)PercentC2Time_Base_Delta); }
+                                { c_CpuInfo_LPs[CpuIndex].Pct_C2Time = PercentC2Time_Delta * 100d / PercentC2Time_Base_Delta; }
                                 else
                                 { c_CpuInfo_LPs[CpuIndex].Pct_C2Time = 0; }
                                 if (PercentC3Time_Base_Delta > 0)
-                                { c_CpuInfo_LPs[CpuIndex].Pct_C3Time = (double)((PercentC3Time_Delta * 100d) / (double)PercentC3Time_Base_Delta); }
+                                { c_CpuInfo_LPs[CpuIndex].Pct_C3Time = PercentC3Time_Delta * 100d / PercentC3Time_Base_Delta; }
                                 else
                                 { c_CpuInfo_LPs[CpuIndex].Pct_C3Time = 0; }
 

@@ -719,9 +719,9 @@ namespace HyperV_Mon
                                             // ENDJIFFY). Example: Frequency 10,000,000, deltaTime
                                             // 20,000,000 ticks (2 s), deltaRun 16,777,216 gives
                                             // 0.5.
-                                            c_CD_VMs[v].c_Proc_List[iProcessorNumber].Cpu_Pct_Guest       = (double)Frequency_PerfTime * (double)C_PercentGuestRunTime / (C_Timestamp_PerfTime * ENDJIFFY);
-                                            c_CD_VMs[v].c_Proc_List[iProcessorNumber].Cpu_Pct_Hypervisor  = (double)Frequency_PerfTime * (double)C_PercentHypervisorRunTime / (C_Timestamp_PerfTime * ENDJIFFY);
-                                            c_CD_VMs[v].c_Proc_List[iProcessorNumber].Cpu_Pct_TotalUsed   = (double)Frequency_PerfTime * (double)C_PercentTotalRunTime / (C_Timestamp_PerfTime * ENDJIFFY);
+                                            c_CD_VMs[v].c_Proc_List[iProcessorNumber].Cpu_Pct_Guest       = (double)Frequency_PerfTime * C_PercentGuestRunTime / (C_Timestamp_PerfTime * ENDJIFFY);
+                                            c_CD_VMs[v].c_Proc_List[iProcessorNumber].Cpu_Pct_Hypervisor  = (double)Frequency_PerfTime * C_PercentHypervisorRunTime / (C_Timestamp_PerfTime * ENDJIFFY);
+                                            c_CD_VMs[v].c_Proc_List[iProcessorNumber].Cpu_Pct_TotalUsed   = (double)Frequency_PerfTime * C_PercentTotalRunTime / (C_Timestamp_PerfTime * ENDJIFFY);
 
                                             // Per-second rate = deltaCount * Frequency /
                                             // deltaTime. Example: 500 hypercalls over 20,000,000

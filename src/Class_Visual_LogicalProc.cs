@@ -248,14 +248,14 @@ namespace HyperV_Mon
                 // Y values are negative because the shapes are anchored by Canvas.SetBottom, so
                 // upward is negative Y. With Height 100, Inset 1 and EdgeWidth 1, an HV value of
                 // 30 gives 98 * 30 / 100 = 29.4.
-                double yh = (Height - Inset - EdgeWidth) * (double)cpu.c_HV / 100.0;
+                double yh = (Height - Inset - EdgeWidth) * cpu.c_HV / 100.0;
                 // The guest polygon reaches guest + HV. It sits below the HV polygon (ZIndex 7 vs
                 // 8), so only its upper band shows as guest load.
-                double yg = (Height - Inset - EdgeWidth) * (double)used / 100.0;
+                double yg = (Height - Inset - EdgeWidth) * used / 100.0;
                 // Drawable width after insets and edges on both sides, e.g. 100 - 2 - 2 = 96. Each
                 // sample slot is then 96 / 60 = 1.6.
                 double w1 = Width - (Inset * 2) - (EdgeWidth * 2);
-                double wleft = w1 / (double)PolyPoints;
+                double wleft = w1 / PolyPoints;
 
                 // create polylines/polyns if not existing
                 if (MyPolyPctGuest.Points.Count == 0)
@@ -278,7 +278,7 @@ namespace HyperV_Mon
                     for (int i = 0; i < (PolyPoints - 1); i++)
                     {
                         // create a flatline
-                        Point p = new Point((double)i * wleft, 0);
+                        Point p = new Point(i * wleft, 0);
                         pghv.Add(p);
                         pall.Add(p);
                     }
@@ -300,11 +300,11 @@ namespace HyperV_Mon
                     {
                         Point pnt = new Point(MyPolyPctGuest.Points[i].X,
                             MyPolyPctGuest.Points[i].Y);
-                        pnt.X -= (double)w1 / (double)PolyPoints;
+                        pnt.X -= w1 / PolyPoints;
                         MyPolyPctGuest.Points[i] = pnt;
 
                         pnt = new Point(MyPolyPctHv.Points[i].X, MyPolyPctHv.Points[i].Y);
-                        pnt.X -= (double)w1 / (double)PolyPoints;
+                        pnt.X -= w1 / PolyPoints;
                         MyPolyPctHv.Points[i] = pnt;
                     }
                 }
@@ -319,7 +319,7 @@ namespace HyperV_Mon
 
                     Point xavg = new Point(MyPolyAvg.Points[i].X,
                         MyPolyAvg.Points[i].Y);
-                    xavg.X -= (double)w1 / (double)PolyPoints;
+                    xavg.X -= w1 / PolyPoints;
                     MyPolyAvg.Points[i] = xavg;
                 }
 
@@ -354,7 +354,7 @@ namespace HyperV_Mon
                 // 100. AvgTot is the truncated integer average.
                 string strtt = "Guest="  +  Guest.ToString() +
                     "%\nHyperV=" + Hv.ToString() + 
-                    "%\nTotal=" + ((int)(Guest + Hv)).ToString() +
+                    "%\nTotal=" + (Guest + Hv).ToString() +
                     "%\nAvgTot=" + AvgTot.ToString() +
                     "%";
 

@@ -325,11 +325,11 @@ namespace HyperV_Mon
 					for (int i = 2; i < MyPolyPctGuest.Points.Count; i++)
 					{
 						Point MyPt = new Point(MyPolyPctGuest.Points[i].X, MyPolyPctGuest.Points[i].Y);
-						MyPt.X -= CanvasWidth / (double)PolyPoints;
+						MyPt.X -= CanvasWidth / PolyPoints;
 						MyPolyPctGuest.Points[i] = MyPt;
 
 						MyPt = new Point(MyPolyPctHv.Points[i].X, MyPolyPctHv.Points[i].Y);
-						MyPt.X -= CanvasWidth / (double)PolyPoints;
+						MyPt.X -= CanvasWidth / PolyPoints;
 						MyPolyPctHv.Points[i] = MyPt;
 					}
 				}
@@ -345,7 +345,7 @@ namespace HyperV_Mon
 				for (int i = 0;i < MyPolyAvg.Points.Count;i++)
 				{
 					Point MyPt = new Point(MyPolyAvg.Points[i].X, MyPolyAvg.Points[i].Y);
-					MyPt.X -= CanvasWidth / (double)PolyPoints;
+					MyPt.X -= CanvasWidth / PolyPoints;
 					MyPolyAvg.Points[i] = MyPt;
 				}
 

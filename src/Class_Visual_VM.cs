@@ -581,13 +581,13 @@ namespace HyperV_Mon
                     // guest plus hypervisor time, averaged the same way.
                     tmp_stats = tmp_stats + "CPU:\n" +
                         " TotUsed=" +
-                        ToPctInTenths(((double)(cum_guest + cum_hyperv)) / cdvm.c_Proc_List.Count) +
+                        ToPctInTenths((cum_guest + cum_hyperv) / cdvm.c_Proc_List.Count) +
                         "\n" +
                         " Guest=  " +
-                        ToPctInTenths(((double)cum_guest) / cdvm.c_Proc_List.Count) +
+                        ToPctInTenths(cum_guest / cdvm.c_Proc_List.Count) +
                         "\n" +
                         " HvOh=   " +
-                        ToPctInTenths(((double)cum_hyperv) / cdvm.c_Proc_List.Count) +
+                        ToPctInTenths(cum_hyperv / cdvm.c_Proc_List.Count) +
                         "\n";
                 }
 

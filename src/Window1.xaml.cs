@@ -529,7 +529,7 @@ namespace HyperV_Mon {
 		public void ExportConfigToRegistry() {
 			try {
 				// Copy back to registry for next run
-				Registry.SetValue(REG_USER_KEY,REG_LAST_HOST,(String)WMI_Hostname);
+				Registry.SetValue(REG_USER_KEY,REG_LAST_HOST,WMI_Hostname);
 				Registry.SetValue(REG_USER_KEY,REG_LAST_TIMER_MS,TimeIntervalmSec);
 				Registry.SetValue(REG_USER_KEY,REG_LAST_DEBUG_LEVEL,DebugLevel);
 				Registry.SetValue(REG_USER_KEY,REG_LAST_SCROLL,UseScrollBars);
@@ -878,9 +878,9 @@ namespace HyperV_Mon {
 			try {
 				// The totals are summed across root processors, so dividing by their count gives
 				// the average per processor. Example: 250 over 4 processors shows 62.50%.
-				L_Root_PctTotal.Content="Total="+ToPctInTenths(((Double)CD_Root.C_CpuInfo_TotalRVP.Cpu_Pct_TotalUsed)/CD_Root.c_NumVirtualProcessors);
-				L_Root_PctGuest.Content="Host="+ToPctInTenths(((Double)CD_Root.C_CpuInfo_TotalRVP.Cpu_Pct_Guest)/CD_Root.c_NumVirtualProcessors);
-				L_Root_PctHv.Content="HvOh="+ToPctInTenths(((Double)CD_Root.C_CpuInfo_TotalRVP.Cpu_Pct_Hypervisor)/CD_Root.c_NumVirtualProcessors);
+				L_Root_PctTotal.Content="Total="+ToPctInTenths(CD_Root.C_CpuInfo_TotalRVP.Cpu_Pct_TotalUsed/CD_Root.c_NumVirtualProcessors);
+				L_Root_PctGuest.Content="Host="+ToPctInTenths(CD_Root.C_CpuInfo_TotalRVP.Cpu_Pct_Guest/CD_Root.c_NumVirtualProcessors);
+				L_Root_PctHv.Content="HvOh="+ToPctInTenths(CD_Root.C_CpuInfo_TotalRVP.Cpu_Pct_Hypervisor/CD_Root.c_NumVirtualProcessors);
 				// memory and IO
 				L_Root_Mem_Ins.Content="Install: "+CD_Root.C_MemInfo.TotalMemory/(1048576)+"MB";
 				L_Root_Mem_Ava.Content="Avail:  "+CD_Root.C_MemInfo.AvailableMemory/(1048576)+"MB";

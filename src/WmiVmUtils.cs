@@ -121,7 +121,7 @@ namespace HyperV_Mon
 
                                         //see if Name=FullyQualifiedDomainName
                                         string queryName = "/INSTANCE/PROPERTY[@NAME='Name']/VALUE[child::text() = 'FullyQualifiedDomainName']";
-                                        xpn = (XPathNavigator)xpn.SelectSingleNode(queryName);
+                                        xpn = xpn.SelectSingleNode(queryName);
 
                                         if (xpn != null)
                                         {
@@ -129,8 +129,8 @@ namespace HyperV_Mon
                                             string fields = "/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()";
                                             // The path is absolute, so it selects the Data of the same
                                             // document and not a child of the matched Name node.
-                                            xpn = (XPathNavigator)xpn.SelectSingleNode(fields);
-                                            FQDN = (string)xpn.Value;
+                                            xpn = xpn.SelectSingleNode(fields);
+                                            FQDN = xpn.Value;
                                             // Stops at the first item whose Name is
                                             // FullyQualifiedDomainName.
                                             break;
@@ -200,14 +200,14 @@ namespace HyperV_Mon
 
                                         //see if Name=FullyQualifiedDomainName
                                         string queryName = "/INSTANCE/PROPERTY[@NAME='Name']/VALUE[child::text() = 'FullyQualifiedDomainName']";
-                                        xpn = (XPathNavigator)xpn.SelectSingleNode(queryName);
+                                        xpn = xpn.SelectSingleNode(queryName);
 
                                         if (xpn != null)
                                         {
                                             //move this node back to select Data value
                                             string fields = "/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()";
-                                            xpn = (XPathNavigator)xpn.SelectSingleNode(fields);
-                                            FQDN = (string)xpn.Value;
+                                            xpn = xpn.SelectSingleNode(fields);
+                                            FQDN = xpn.Value;
                                             break;
                                         }
                                     }

@@ -32,16 +32,16 @@ namespace HyperV_Mon
         /// Pauseing (0x8000) and Pausing (0x8008) are distinct values, so both spellings must be
         /// kept.
         /// </summary>
-        Pauseing = (unchecked ((System.Int32)0x8000)),
-        Suspended = (unchecked ((System.Int32)0x8001)),
-        Starting2 = (unchecked ((System.Int32)0x8002)),
-        Snapshotting = (unchecked ((System.Int32)0x8003)),
-        UnknownEnabledState = (unchecked ((System.Int32)0x8004)),
-        Saving = (unchecked ((System.Int32)0x8005)),
-        Stopping = (unchecked ((System.Int32)0x8006)),
-        UnknownEnabledState2 = (unchecked ((System.Int32)0x8007)),
-        Pausing = (unchecked ((System.Int32)0x8008)),
-        Resuming = (unchecked ((System.Int32)0x8009))
+        Pauseing = 0x8000,
+        Suspended = 0x8001,
+        Starting2 = 0x8002,
+        Snapshotting = 0x8003,
+        UnknownEnabledState = 0x8004,
+        Saving = 0x8005,
+        Stopping = 0x8006,
+        UnknownEnabledState2 = 0x8007,
+        Pausing = 0x8008,
+        Resuming = 0x8009
     }
 
     public enum HV_EnhancedSessionModeStates
@@ -108,13 +108,13 @@ namespace HyperV_Mon
     /// </summary>
     public enum HV_OperationalStatus1
     {
-        CreatingSnapshot = unchecked(0x8000),
-        ApplyingSnapshot = unchecked(0x8001),
-        DeletingSnapshot = unchecked(0x8002),
-        WaitingToStart = unchecked(0x8003),
-        MergingDisks = unchecked(0x8004),
-        ExportingVirtualMachine = unchecked(0x8005),
-        MigratingVirtualMachine = unchecked(0x8006),
+        CreatingSnapshot = 0x8000,
+        ApplyingSnapshot = 0x8001,
+        DeletingSnapshot = 0x8002,
+        WaitingToStart = 0x8003,
+        MergingDisks = 0x8004,
+        ExportingVirtualMachine = 0x8005,
+        MigratingVirtualMachine = 0x8006,
         NoExtraStatus = 9999
     }
 
