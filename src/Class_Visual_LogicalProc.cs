@@ -334,8 +334,8 @@ namespace HyperV_Mon
                 Point p4 = new Point(w1, 0.0 - cpu.c_CurAvg);
                 MyPolyAvg.Points.Add(p4);
 
-                // Capped at 60, matching the sample window.
-                if (ValidPoints < 60)
+                // Capped at PolyPoints, matching the sample window.
+                if (ValidPoints < PolyPoints)
                     ValidPoints++;
             }
             catch

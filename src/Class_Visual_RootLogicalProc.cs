@@ -367,7 +367,7 @@ namespace HyperV_Mon
 
 				// ValidPoints counts real samples up to 120; it is not reset when old samples
 				// scroll off.
-				if (ValidPoints < 120)
+				if (ValidPoints < PolyPoints)
 				{
 					ValidPoints++;
 				}

@@ -522,39 +522,39 @@ namespace HyperV_Mon
                         tSCB_Font = SCB_white;
                         break;
                     default:
-                        // Values that match no named state are handled here by their raw number.
-                        // These colour the text and keep the plain background.
-                        switch ((UInt32)cdvm.C_ComputerSystem.EnabledState)
+                        // The host's extended states, from 0x8000 up, colour the text and keep the
+                        // plain background.
+                        switch (cdvm.C_ComputerSystem.EnabledState)
                         {
-                            case (0x8000 + 0):
+                            case HV_EnabledStates.Pauseing:
                                 tSCB_Font = SCB_black;
                                 tSCB_Canvas = SCB_Canvas;
                                 break;
-                            case (0x8000 + 1):
+                            case HV_EnabledStates.Suspended:
                                 tSCB_Font = SCB_black;
                                 tSCB_Canvas = SCB_Canvas;
                                 break;
-                            case (0x8000 + 2):
+                            case HV_EnabledStates.Starting2:
                                 tSCB_Font = SCB_darkblue;
                                 tSCB_Canvas = SCB_Canvas;
                                 break;
-                            case (0x8000 + 3):
+                            case HV_EnabledStates.Snapshotting:
                                 tSCB_Font = SCB_darkyellow;
                                 tSCB_Canvas = SCB_Canvas;
                                 break;
-                            case (0x8000 + 5):
+                            case HV_EnabledStates.Saving:
                                 tSCB_Font = SCB_darkblue;
                                 tSCB_Canvas = SCB_Canvas;
                                 break;
-                            case (0x8000 + 6):
+                            case HV_EnabledStates.Stopping:
                                 tSCB_Font = SCB_darkblue;
                                 tSCB_Canvas = SCB_Canvas;
                                 break;
-                            case (0x8000 + 8):
+                            case HV_EnabledStates.Pausing:
                                 tSCB_Font = SCB_darkblue;
                                 tSCB_Canvas = SCB_Canvas;
                                 break;
-                            case (0x8000 + 9):
+                            case HV_EnabledStates.Resuming:
                                 tSCB_Font = SCB_darkblue;
                                 tSCB_Canvas = SCB_Canvas;
                                 break;

@@ -1235,8 +1235,8 @@ public void ShowVMs() {
         }
 
         // Categorize VMs for display
-        var VM_DspLists = new List<string>[4];
-        for (int i = 0; i < 4; i++) {
+        var VM_DspLists = new List<string>[(int)VMDispCategories.VMC_MaxCategories];
+        for (int i = 0; i < (int)VMDispCategories.VMC_MaxCategories; i++) {
             VM_DspLists[i] = new List<string>();
         }
         for (int i = 0; i < CD_VMs.Count(); i++) {

@@ -38,7 +38,7 @@ namespace HyperV_Mon
             ushort[] Statuse = (ushort[])(VM["OperationalStatus"]);
             foreach (ushort p in Statuse)
             {
-                if (2 == p)
+                if ((ushort)HV_OperationalStatus0.Ok == p)
                 {
                     is_running = true;
                     break;
