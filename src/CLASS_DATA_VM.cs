@@ -1104,7 +1104,6 @@ namespace HyperV_Mon
                 if (c_Dns_Name.Length > 0)
                 {
                     // Use WMI, its faster most of the time (NB: vs Management Object Formatter design method)
-                    vIntermediate = 0;
                     string Query1 = "SELECT AvailableBytes, PagesInputPerSec FROM Win32_PerfRawData_PerfOS_Memory";
                     ManagementObjectSearcher Searcher = new ManagementObjectSearcher(ConnectString2VM, Query1);
                     foreach (ManagementObject wmi_HD in Searcher.Get())
@@ -1113,8 +1112,7 @@ namespace HyperV_Mon
                         {
                             try
                             {
-                                UInt64 uims64 = Convert.ToUInt64(wmi_HD.GetPropertyValue("AvailableBytes"));
-                                c_Memory.Memory_Avail = uims64;
+                                c_Memory.Memory_Avail = Convert.ToUInt64(wmi_HD.GetPropertyValue("AvailableBytes"));
                                 Window1.DbgLog.WrtMsg(DbgLvlD, "Info: GetVM_BgGatherer_1a[" + c_Dns_Name + "]: Successfully read");
                                 // One good read resets the bad count, so the next failure is
                                 // logged again in full.
@@ -1262,8 +1260,6 @@ namespace HyperV_Mon
                 UInt64 newwritebytes = 0;
                 try
                 {
-                    newreadbytes = 0;
-                    newwritebytes = 0;
                     string Query1 = "SELECT FileReadBytesPersec,FileWriteBytesPersec FROM Win32_PerfRawData_PerfOS_System";
                     ManagementObjectSearcher Searcher = new ManagementObjectSearcher(ConnectString, Query1);
                     // Amended qualifiers are turned off because only values are read. This keeps
@@ -1323,8 +1319,6 @@ namespace HyperV_Mon
             UInt64 newwritebytes = 0;
             try
             {
-                newreadbytes = 0;
-                newwritebytes = 0;
                 string Query1 = "SELECT BytesReceivedPersec,BytesSentPersec FROM Win32_PerfFormattedData_Tcpip_NetworkInterface";
                 ManagementObjectSearcher Searcher = new ManagementObjectSearcher(ConnectString, Query1);
                 Searcher.Options.UseAmendedQualifiers = false;

@@ -72,7 +72,6 @@ namespace HyperV_Mon
         /// </summary>
         public Class_Data_VM Find(string nameVM)
         {
-            Class_Data_VM myVM = null;
             for(int v=0; v < c_CD_VMs.Count; v++)
             {
                 if (nameVM.Equals(c_CD_VMs[v].c_VM_Name))
@@ -80,7 +79,7 @@ namespace HyperV_Mon
                 return c_CD_VMs[v];
                 }
             }
-            return myVM;
+            return null;
         }
 
         private void ClearUpdatedFlags()

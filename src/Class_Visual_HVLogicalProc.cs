@@ -448,11 +448,10 @@ namespace HyperV_Mon {
         // ========================================================
         public void SetToolTip(Class_Data_CPUINFO info) {
             try {
-                double avgGT = 0;
                 // This reads the average stored by the most recent SetPcts call. If SetPcts has
                 // not run yet the list is empty, the index throws, and the empty catch leaves the
                 // previous tooltip unchanged.
-                avgGT = List_Remember_CPU[List_Remember_CPU.Count - 1].c_CurAvg;
+                double avgGT = List_Remember_CPU[List_Remember_CPU.Count - 1].c_CurAvg;
                 string tempTT = "Guest  =" + ToPctInTenths(info.Cpu_Pct_Guest) + "\n" +
                                 "HyperV =" + ToPctInTenths(info.Cpu_Pct_Hypervisor) + "\n" +
                                 "Total  =" + ToPctInTenths(info.Cpu_Pct_Guest + info.Cpu_Pct_Hypervisor) + "\n" +

@@ -346,9 +346,7 @@ namespace HyperV_Mon
             try
             {
                 // show what we have in tool tip..
-                double AvgTot = 0.0;
-
-                AvgTot = cpu.c_CurAvg;
+                double AvgTot = cpu.c_CurAvg;
 
                 // Total is computed from the raw arguments and is not clamped, so it can exceed
                 // 100. AvgTot is the truncated integer average.

@@ -379,9 +379,7 @@ namespace HyperV_Mon
 			// now set the tooltips for host and vm
 			try
 			{
-				double CurrentAvg = 0.0;
-
-				CurrentAvg = remember.c_CurAvg;
+				double CurrentAvg = remember.c_CurAvg;
 
 				// The tooltip shows the raw, unclamped inputs and the unrounded average.
 				string sScreenTxt = "Guest=" + Guest.ToString() + "%" + "\nHyperV=" + Hv.ToString() + "%" + "\nTotal=" + (Guest + Hv).ToString() + "%" + "\nAvgTot=" + CurrentAvg.ToString() + "%";

@@ -465,11 +465,9 @@ namespace HyperV_Mon
                         tmp_stats = tmp_stats + (new TimeSpan((long)(cdvm.C_VirtInfo.OnTimeInMilliseconds) * 10000)).ToString() + "\n";
                     }
                 }
-                string tmp_state = "";
-
                 // The state name printed is the enum member name. A value with no named member
                 // prints as its number.
-                tmp_state = cdvm.C_ComputerSystem.EnabledState.ToString() + "\n";
+                string tmp_state = cdvm.C_ComputerSystem.EnabledState.ToString() + "\n";
 
                 // Set background colors based on state
                 SolidColorBrush tSCB_Canvas = SCB_Canvas;

@@ -350,7 +350,6 @@ namespace HyperV_Mon
 
             try
             {
-                PagesInputPerSec = 0;
                 string WmiQryStr = "SELECT PagesInputPerSec FROM Win32_PerfRawData_PerfOS_Memory";
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(c_WmiConnectName, WmiQryStr);
                 foreach (ManagementObject share in searcher.Get())
@@ -399,8 +398,6 @@ namespace HyperV_Mon
 
             try
             {
-                FileReadBytes = 0;
-                FileWriteBytes = 0;
                 string WmiQryStr = "SELECT FileReadBytesPersec,FileWriteBytesPersec FROM Win32_PerfRawData_PerfOS_System";
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(c_WmiConnectName, WmiQryStr);
                 foreach (ManagementObject share in searcher.Get())
@@ -462,8 +459,6 @@ namespace HyperV_Mon
 
             try
             {
-                NetworkInterface_BytesReceived = 0;
-                NetworkInterface_BytesSent = 0;
                 string WmiQryStr = "SELECT BytesReceivedPersec,BytesSentPersec FROM Win32_PerfRawData_Tcpip_NetworkInterface";
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(c_WmiConnectName, WmiQryStr);
                 foreach (ManagementObject share in searcher.Get())
