@@ -4,11 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Management;
 
-using VMWindow = HyperV_Mon.Window1;
-using UInt64 = System.UInt64;
-using UInt32 = System.UInt32;
-using UInt16 = System.UInt16;
-
 namespace HyperV_Mon
 {
     #region VM Class data

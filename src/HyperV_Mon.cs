@@ -7,10 +7,6 @@ using System.Windows.Controls;
 using System.Collections.Generic;
 using System.Management;
 using System.Windows.Threading;
-using DispatcherTimer = System.Windows.Threading.DispatcherTimer;
-using UInt64 = System.UInt64;
-using UInt32 = System.UInt32;
-using UInt16 = System.UInt16;
 
 namespace HyperV_Mon
 {
