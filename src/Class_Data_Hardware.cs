@@ -32,13 +32,12 @@ namespace HyperV_Mon
         /// </summary>
         public bool GetWmiInfo()
         {
-            bool Cont_OK = true;
             c_Manufacturer = GetBoardMaker();
             c_BoardSerNo = GetBoardSerNo();
             c_Bios = GetBiosVersion();
             c_ReleaseDate = GetReleaseDate();
             GetHardMfgInfo();
-            return Cont_OK;
+            return true;
         }
         /// <summary>
         /// Takes the first base board instance only; the break after a successful read stops the

@@ -46,7 +46,6 @@ namespace HyperV_Mon
         /// </summary>
         public bool GetWmiStaticItems()
         {
-            bool Cont_CD = true;
             c_NumLogicalProcessors = GetNumLogicalProcessors();
             c_CpuInfo_LPs = new List<Class_Data_CPUINFO>();
             // A failed count leaves zero entries, so later per-processor updates throw and are
@@ -54,7 +53,7 @@ namespace HyperV_Mon
             for (int i = 0; i < c_NumLogicalProcessors; i++)
             { c_CpuInfo_LPs.Add(new Class_Data_CPUINFO()); }
             c_OsVersion = GetOsVersion();
-            return Cont_CD;
+            return true;
         }
         public bool GetWmiVolatileItems()
         {

@@ -1270,7 +1270,6 @@ public void ShowVMs() {
 
         // Draw VM visuals according to category and status
         int IndexToDraw = 0;
-        VMHeight = 60; vmBorderH = 20;
         // Vertical room left after the 60-pixel VM header and the 20-pixel border.
         Double AvailableHeight = CNV_VMs.ActualHeight - VMHeight - vmBorderH;
 
